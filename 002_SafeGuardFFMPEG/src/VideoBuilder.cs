@@ -500,16 +500,17 @@ namespace SafeGuard.FFMPEG
                         // on.
                         string ipath = Path.Combine(FrameSourcePath, this.FrameFilePrefix+ "%0" + this.CountDigits.ToString() + "d.jpg");
                         p.StartInfo.FileName = ffmpegexepath;
-                        // Options placed before -i apply to the input, so -r sets the rate at
-                        // which the frame files are read. The input pattern and the output path
-                        // are wrapped in double quotes, which is why validation rejects '"' in
-                        // those names.
+                        // -r is placed before -i, so it sets the rate at which the frame files
+                        // are read. -b, -s, -qmin and -qmax follow -i, so they apply to the output.
+                        // The input pattern and the output path are wrapped in double quotes,
+                        // which is why validation rejects '"' in those names.
                         p.StartInfo.Arguments = " -r " + this.FrameRate.ToString() 
+                            + " -i \"" +  ipath + "\""
                             + " -b " + this.BitRate.ToString() 
                             + " -s " + this.OutputSize.Width.ToString()+"x"+this.OutputSize.Height.ToString() 
                             + " -qmin " + this.QualityMinimum.ToString()
                             + " -qmax " + this.QualityMaximum.ToString()
-                            + " -i \"" +  ipath + "\" \"" + this.VideoOutputFile + "\"";
+                            + " \"" + this.VideoOutputFile + "\"";
 
                         p.EnableRaisingEvents = false;
                         p.StartInfo.UseShellExecute = false;
@@ -736,10 +737,10 @@ namespace SafeGuard.FFMPEG
                             // Input is a stream of concatenated JPEG images on standard input ("-f
                             // image2pipe -vcodec mjpeg -i pipe:"). Audio is disabled with -an.
                             _nprocess01.StartInfo.Arguments = " -r " + this.FrameRate.ToString()
-                                + (this.BitRate > 0 ? " -b " + this.BitRate.ToString() : string.Empty)
                                 + " -f image2pipe -vcodec mjpeg"
-                                + (this.BitRate <1 ? " -qmin " + this.QualityMinimum.ToString()  + " -qmax " + this.QualityMaximum.ToString() : string.Empty)
                                 + " -i pipe: -an -vcodec mpeg4"
+                                + (this.BitRate > 0 ? " -b " + this.BitRate.ToString() : string.Empty)
+                                + (this.BitRate <1 ? " -qmin " + this.QualityMinimum.ToString()  + " -qmax " + this.QualityMaximum.ToString() : string.Empty)
                                 + (this.OutputSize.Width > 0 ? " -s " + this.OutputSize.Width.ToString() + "x" + this.OutputSize.Height.ToString() : string.Empty)
                                 + " \"" + this.VideoOutputFile + "\"";
 
