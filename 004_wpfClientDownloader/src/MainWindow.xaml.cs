@@ -19,7 +19,8 @@ using System.Collections.ObjectModel;
 using VideoClipBuilder.Common;
 using SafeGuard.WPF.Utilities;
 using System.ComponentModel;
-using SafeGuard.Server.Divis.DivisHighLevelAPI;
+using static SafeGuard.Server.Divis.DivisHighLevelAPI;
+using SafeGuard.Server.Divis;
 using System.IO;
 
 

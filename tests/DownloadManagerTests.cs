@@ -1,0 +1,191 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using SafeGuard.ClipServer;
+using SafeGuard.WCF.Utilities;
+using VideoClipBuilder.Common;
+using wpfClientDownloader;
+using Xunit;
+using DH = SafeGuard.Server.Divis.DivisHighLevelAPI;
+
+namespace SafeGuard.Tests
+{
+    /// <summary>
+    /// The Download Manager's queue rules (DownloadClientBookmarkManager) and its WCF receiver
+    /// (BookmarkTransfer).
+    /// </summary>
+    public class DownloadManagerTests
+    {
+        #region Helpers
+
+        private static int _FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// A bookmark whose clip server is a loopback port where nothing listens.
+        /// </summary>
+        private static BookmarkDetails _Bookmark()
+        {
+            BookmarkDetails b = new BookmarkDetails();
+            b.ConnectionInformation = new DH.ConnectionParameters();
+            b.ConnectionInformation.VideoClipServer = new DH.ConnectionParameters.VideoClipServerInfo();
+            b.ConnectionInformation.VideoClipServer.IPAddress = "127.0.0.1";
+            b.ConnectionInformation.VideoClipServer.Port = _FreePort();
+            b.ConnectionInformation.VideoClipServer.ServiceName = new VideoBuildParameters().BuildServerServiceName;
+            return b;
+        }
+
+        #endregion
+
+        [Fact]
+        public void Add_IntDelay_BecomesAbsoluteTimeShownInStatus()
+        {
+            DownloadClientBookmarkManager m = new DownloadClientBookmarkManager();
+            BookmarkDetails b = _Bookmark();
+            b.OtherData["processclipdelay"] = 2;
+            DateTime before = DateTime.Now;
+
+            Assert.True(m.Add(b));
+
+            DateTime when = (DateTime)b.OtherData["processclipdelay"];
+            Assert.InRange(when, before.AddHours(2), DateTime.Now.AddHours(2));
+            Assert.Equal("Will Send At : " + when.ToString(), m.GetProgressFromLocalList(b.ID).StatusMessage);
+            Assert.True(m.IsPending());
+        }
+
+        [Fact]
+        public void Add_RepeatedId_IsIgnored()
+        {
+            DownloadClientBookmarkManager m = new DownloadClientBookmarkManager();
+            BookmarkDetails b = _Bookmark();
+            b.OtherData["processclipdelay"] = 1;
+            Assert.True(m.Add(b));
+            m.SetProgressMessage(b.ID, "kept");
+
+            Assert.False(m.Add(b));
+            Assert.Equal("kept", m.GetProgressFromLocalList(b.ID).StatusMessage);
+        }
+
+        [Fact]
+        public void AddToAlreadySubmitted_KeepsExistingStatus_AndGetBookmarkFindsBothLists()
+        {
+            DownloadClientBookmarkManager m = new DownloadClientBookmarkManager();
+            m.RaiseStatusEvent = false;
+            BookmarkDetails pending = _Bookmark();
+            pending.OtherData["processclipdelay"] = 1;
+            m.Add(pending);
+            BookmarkDetails submitted = _Bookmark();
+            m.AddToAlreadySubmitted(submitted);
+            Assert.Equal("Waiting For Status.", m.GetProgressFromLocalList(submitted.ID).StatusMessage);
+            m.SetProgressMessage(submitted.ID, "Building 50%");
+
+            m.AddToAlreadySubmitted(submitted);
+
+            Assert.Equal("Building 50%", m.GetProgressFromLocalList(submitted.ID).StatusMessage);
+            BookmarkDetails found;
+            Assert.True(m.GetBookmark(pending.ID, out found));
+            Assert.Same(pending, found);
+            Assert.True(m.GetBookmark(submitted.ID, out found));
+            Assert.Same(submitted, found);
+            Assert.False(m.GetBookmark("unknown", out found));
+            Assert.Null(found);
+        }
+
+        [Fact]
+        public void RemoveProgressFromLocalList_ForgetsStatus()
+        {
+            DownloadClientBookmarkManager m = new DownloadClientBookmarkManager();
+            BookmarkDetails b = _Bookmark();
+            b.OtherData["processclipdelay"] = 1;
+            m.Add(b);
+
+            m.RemoveProgressFromLocalList(b.ID);
+
+            Assert.Null(m.GetProgressFromLocalList(b.ID));
+        }
+
+        [Fact]
+        public void Send_ToSilentClipServer_ReportsRetryThroughProgressStatus()
+        {
+            DownloadClientBookmarkManager m = new DownloadClientBookmarkManager();
+            BookmarkDetails b = _Bookmark();
+            string seen = null;
+            ManualResetEvent retry = new ManualResetEvent(false);
+            m.ProgressStatus += (s, e) =>
+            {
+                if (e.Progress.ID == b.ID && e.Progress.StatusMessage.StartsWith("Connect Failed, Will Retry At : "))
+                {
+                    seen = e.Progress.StatusMessage;
+                    retry.Set();
+                }
+            };
+
+            m.Add(b);
+
+            Assert.True(retry.WaitOne(30000));
+            Assert.Equal("Connect Failed, Will Retry At : " + ((DateTime)b.OtherData["processclipdelay"]).ToString(), seen);
+            Assert.True(m.IsPending());
+        }
+
+        [Fact]
+        public void Submit_ToClipServer_IsBuiltAndReportedComplete()
+        {
+            Environment.SetEnvironmentVariable("SAFEGUARD_STANDIN_STATE", Path.Combine(Path.GetTempPath(), "sgstate_" + Guid.NewGuid().ToString("N"), "dvr-state.xml"));
+            BookmarkDetails b = _Bookmark();
+            b.CameraNumber = 0;
+            b.StartDate = DateTime.Now.AddSeconds(-20);
+            b.EndDate = DateTime.Now.AddSeconds(-15);
+            WCFServerHelper<IClipStatus> server = new WCFServerHelper<IClipStatus>();
+            server.ServiceName = b.ConnectionInformation.VideoClipServer.ServiceName;
+            server.Port = b.ConnectionInformation.VideoClipServer.Port;
+            Assert.True(server.Start(new ClipStatusService("SG0001"), typeof(IClipStatus)), server.ErrorMessage);
+            try
+            {
+                DownloadClientBookmarkManager m = new DownloadClientBookmarkManager();
+                ProgressDetails done = null;
+                ManualResetEvent completed = new ManualResetEvent(false);
+                m.ProgressStatus += (s, e) =>
+                {
+                    if (e.Progress.ID == b.ID && e.Progress.Completed)
+                    {
+                        done = e.Progress;
+                        completed.Set();
+                    }
+                };
+
+                m.Add(b);
+
+                Assert.True(completed.WaitOne(60000));
+                Assert.True(done.Success, done.StatusMessage);
+                Assert.Equal(100, done.OverallPercentageDone);
+                Assert.True(File.Exists(done.VideoFilename));
+                Assert.False(m.IsPending());
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void BookmarkTransfer_StartProcessing_HandsBookmarkToSubscriber()
+        {
+            BookmarkTransfer t = new BookmarkTransfer();
+            BookmarkDetails b = _Bookmark();
+            BookmarkDetails received = null;
+            t.BookmarkReceived += (s, e) => received = e.Bookmark;
+
+            Assert.True(t.StartProcessing(b));
+
+            Assert.Same(b, received);
+        }
+    }
+}
