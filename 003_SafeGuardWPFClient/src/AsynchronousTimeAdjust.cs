@@ -1,6 +1,6 @@
 using System;
 using System.Windows;
-using SafeGuard.Server.Divis.DivisHighLevelAPI;
+using static SafeGuard.Server.Divis.DivisHighLevelAPI;
 using SafeGuard.WCF.Utilities;
 using SafeGuard.Server.Divis;
 using SafeGuard.Server.Divis.ClientUtilities;

@@ -135,7 +135,7 @@ namespace SafeGuard.WPFClient
 
                 // Polls every 200 ms with no timeout, so it waits as long as any channel stays
                 // connected.
-                while (s.Divis.ChannelsStillConnected(ref channels))
+                while (s.Divis.ChannelsStillConnected(out channels))
                 {
                     System.Threading.Thread.Sleep(200);
                 }

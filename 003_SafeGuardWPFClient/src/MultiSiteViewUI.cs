@@ -1985,7 +1985,7 @@ namespace SafeGuard.WPFClient
                 if (save_changes)
                 {
                     AsynchronousCameraNaming asr = new AsynchronousCameraNaming();
-                    if (asr.UpdateNames(this.MainWindow, this._login_param[0], camera_caption))
+                    if (asr.UpdateNames(this.MainWindow, this._login_param[sitekey], camera_caption))
                     {
                         for (Int32 camera = 0; camera < this._camera_caption_info[sitekey].Length; camera++)
                         {

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using SafeGuard.Server.Divis.DivisHighLevelAPI;
+using static SafeGuard.Server.Divis.DivisHighLevelAPI;
 using SafeGuard.WPF.UI;
 using SafeGuard.Server.Divis;
 using VideoClipBuilder.Common;

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using SafeGuard.Server.Divis.DivisHighLevelAPI;
+using static SafeGuard.Server.Divis.DivisHighLevelAPI;
 using SafeGuard.WPF.Utilities;
 using SafeGuard.WPF.UI;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.Windows.Controls;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows;
@@ -51,7 +50,7 @@ namespace SafeGuard.WPF.UI
             _calendar = calendar;
             // Multiple selection is what lets every day with data be highlighted at once; the
             // selection is a highlight, not the user's choice.
-            _calendar.SelectionMode = CalendarSelectionMode.MultipleDays;
+            _calendar.SelectionMode = CalendarSelectionMode.MultipleRange;
             _calendar.DisplayDate = DateTime.Now;
             _current_month = _calendar.DisplayDate.Month;        
             // Start and end are pinned to the current month so the user can only move months
