@@ -20,7 +20,7 @@ namespace SafeGuard.Tests
     {
         #region Helpers
 
-        private static int _FreePort()
+        internal static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -38,7 +38,7 @@ namespace SafeGuard.Tests
             b.ConnectionInformation = new DH.ConnectionParameters();
             b.ConnectionInformation.VideoClipServer = new DH.ConnectionParameters.VideoClipServerInfo();
             b.ConnectionInformation.VideoClipServer.IPAddress = "127.0.0.1";
-            b.ConnectionInformation.VideoClipServer.Port = _FreePort();
+            b.ConnectionInformation.VideoClipServer.Port = FreePort();
             b.ConnectionInformation.VideoClipServer.ServiceName = new VideoBuildParameters().BuildServerServiceName;
             return b;
         }
