@@ -69,6 +69,8 @@ namespace SafeGuard.WPF.UI
         private string[][] _camera_captions;
         private ImageLayoutParameters _caption_layout = new ImageLayoutParameters();
         private byte[] _pixels = new byte[0];
+        private int _drag_position = -1;
+        private Point _drag_start;
         #endregion
 
         #region Constructors
@@ -378,6 +380,9 @@ namespace SafeGuard.WPF.UI
             t.Container.Child = inner;
             t.Container.Tag = position;
             t.Container.MouseDown += new MouseButtonEventHandler(_Tile_MouseDown);
+            t.Container.MouseMove += new MouseEventHandler(_Tile_MouseMove);
+            t.Container.AllowDrop = true;
+            t.Container.Drop += new DragEventHandler(_Tile_Drop);
 
             _ApplyCaptionLayout(t);
             return t;
@@ -407,6 +412,8 @@ namespace SafeGuard.WPF.UI
             }
 
             SetSelectedByPosition(position);
+            _drag_position = (e.ChangedButton == MouseButton.Left) ? position : -1;
+            _drag_start = e.GetPosition(_parent);
 
             ImageSelectedEventArgs args = new ImageSelectedEventArgs();
             args.Camera = _position_camera[position];
@@ -423,6 +430,42 @@ namespace SafeGuard.WPF.UI
                 tip = string.IsNullOrEmpty(tip) ? args.SiteName : args.SiteName + Environment.NewLine + tip;
             }
             container.ToolTip = string.IsNullOrEmpty(tip) ? null : tip;
+        }
+
+        /// <summary>
+        /// Dragging a tile with the left button starts a drag of its position (the reorder).
+        /// </summary>
+        private void _Tile_MouseMove(object sender, MouseEventArgs e)
+        {
+            if ((_drag_position < 0) || (e.LeftButton != MouseButtonState.Pressed))
+            {
+                _drag_position = -1;
+                return;
+            }
+            Vector moved = e.GetPosition(_parent) - _drag_start;
+            if ((Math.Abs(moved.X) > SystemParameters.MinimumHorizontalDragDistance) || (Math.Abs(moved.Y) > SystemParameters.MinimumVerticalDragDistance))
+            {
+                int position = _drag_position;
+                _drag_position = -1;
+                DragDrop.DoDragDrop((DependencyObject)sender, position, DragDropEffects.Move);
+            }
+        }
+
+        /// <summary>
+        /// Dropping a dragged tile on another swaps their cameras; the dragged camera stays selected.
+        /// </summary>
+        private void _Tile_Drop(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetDataPresent(typeof(int)))
+            {
+                int from = (int)e.Data.GetData(typeof(int));
+                int to = (int)((Border)sender).Tag;
+                if (_IsPosition(from))
+                {
+                    SetCameraNumberAtPosition(to, _position_camera[from]);
+                    SetSelectedByPosition(to);
+                }
+            }
         }
 
         private void _ToggleFullScreen(int position)

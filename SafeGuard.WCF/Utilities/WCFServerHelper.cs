@@ -4,8 +4,8 @@ using System.ServiceModel;
 namespace SafeGuard.WCF.Utilities
 {
     /// <summary>
-    /// Hosts one singleton service instance on net.tcp://localhost:Port/ServiceName, listening on
-    /// all local addresses.
+    /// Hosts one singleton service instance on net.tcp://IPAddress:Port/ServiceName, listening on
+    /// that address only.
     /// </summary>
     public class WCFServerHelper<T> where T : class
     {
@@ -38,6 +38,11 @@ namespace SafeGuard.WCF.Utilities
         /// </summary>
         public int Port { get; set; }
 
+        /// <summary>
+        /// Listening address (default 127.0.0.1).
+        /// </summary>
+        public string IPAddress { get; set; }
+
         public string ErrorMessage
         {
             get { return _error_message; }
@@ -50,6 +55,7 @@ namespace SafeGuard.WCF.Utilities
         public WCFServerHelper()
         {
             this.Port = WCFDefaults.LocalServicePort;
+            this.IPAddress = "127.0.0.1";
         }
 
         /// <summary>
@@ -64,7 +70,7 @@ namespace SafeGuard.WCF.Utilities
             ServiceHost host = null;
             try
             {
-                host = new ServiceHost(instance, new Uri(WCFDefaults.Address("localhost", this.Port, _service_name)));
+                host = new ServiceHost(instance, new Uri(WCFDefaults.Address(this.IPAddress, this.Port, _service_name)));
 
                 // A host built on an instance requires single instance mode.
                 ServiceBehaviorAttribute behavior = host.Description.Behaviors.Find<ServiceBehaviorAttribute>();
@@ -75,7 +81,12 @@ namespace SafeGuard.WCF.Utilities
                 }
                 behavior.InstanceContextMode = InstanceContextMode.Single;
 
-                host.AddServiceEndpoint(contract, WCFDefaults.CreateBinding(_maximum_message_size), string.Empty);
+                // Exact: listen on IPAddress only, not on every local address. Any: accept whatever
+                // host name the client used for that address.
+                behavior.AddressFilterMode = AddressFilterMode.Any;
+                NetTcpBinding binding = WCFDefaults.CreateBinding(_maximum_message_size);
+                binding.HostNameComparisonMode = HostNameComparisonMode.Exact;
+                host.AddServiceEndpoint(contract, binding, string.Empty);
                 host.Open();
                 _host = host;
                 return true;

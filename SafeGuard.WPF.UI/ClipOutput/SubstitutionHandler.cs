@@ -52,7 +52,8 @@ namespace SafeGuard.WPF.UI.ClipOutput
                     }
                     else if (part[0] == KIND_FIELD)
                     {
-                        name.Append(_GetField(part[1], bookmark));
+                        // A separator in a value (a camera named "In/Out") must not make a folder.
+                        name.Append((_GetField(part[1], bookmark) ?? string.Empty).Replace('\\', '_').Replace('/', '_'));
                     }
                 }
             }

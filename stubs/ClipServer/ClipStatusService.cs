@@ -217,11 +217,23 @@ namespace SafeGuard.ClipServer
             return true;
         }
 
+        /// <summary>
+        /// The server's own bookmarks are the DVR file requests (a set OutputPath): the client keeps its clip
+        /// bookmarks locally and deletes on the server only these.
+        /// </summary>
         public byte[] GetServerBookmarks()
         {
             lock (_sync)
             {
-                return _serializer.ToArray(new List<BookmarkDetails>(_bookmarks));
+                List<BookmarkDetails> list = new List<BookmarkDetails>();
+                foreach (BookmarkDetails b in _bookmarks)
+                {
+                    if (!string.IsNullOrEmpty(b.BuildParameters.OutputPath))
+                    {
+                        list.Add(b);
+                    }
+                }
+                return _serializer.ToArray(list);
             }
         }
 
@@ -282,19 +294,21 @@ namespace SafeGuard.ClipServer
             }
             return _Update(delegate(SimulatedDvrStore.Dvr dvr)
             {
-                for (int i = 0; i < status.Length && i < dvr.Cameras.Count; i++)
+                List<int> targets = _Targets(dvr, status.Length);
+                for (int i = 0; i < targets.Count; i++)
                 {
+                    SimulatedDvrStore.Camera cam = dvr.Cameras[targets[i]];
                     if (kind == 0)
                     {
-                        dvr.Cameras[i].OutputAnalog = status[i];
+                        cam.OutputAnalog = status[i];
                     }
                     else if (kind == 1)
                     {
-                        dvr.Cameras[i].OutputMain = status[i];
+                        cam.OutputMain = status[i];
                     }
                     else
                     {
-                        dvr.Cameras[i].OutputNetwork = status[i];
+                        cam.OutputNetwork = status[i];
                     }
                 }
             });
@@ -319,9 +333,10 @@ namespace SafeGuard.ClipServer
             }
             return _Update(delegate(SimulatedDvrStore.Dvr dvr)
             {
-                for (int i = 0; i < status.Length && i < dvr.Cameras.Count; i++)
+                List<int> targets = _Targets(dvr, status.Length);
+                for (int i = 0; i < targets.Count; i++)
                 {
-                    dvr.Cameras[i].VideoLossAlert = status[i];
+                    dvr.Cameras[targets[i]].VideoLossAlert = status[i];
                 }
             });
         }
@@ -345,9 +360,10 @@ namespace SafeGuard.ClipServer
             }
             return _Update(delegate(SimulatedDvrStore.Dvr dvr)
             {
-                for (int i = 0; i < rates.Length && i < dvr.Cameras.Count; i++)
+                List<int> targets = _Targets(dvr, rates.Length);
+                for (int i = 0; i < targets.Count; i++)
                 {
-                    dvr.Cameras[i].FrameRate = Math.Max(0, Math.Min(99, rates[i]));
+                    dvr.Cameras[targets[i]].FrameRate = Math.Max(0, Math.Min(99, rates[i]));
                 }
             });
         }
@@ -371,9 +387,10 @@ namespace SafeGuard.ClipServer
             }
             return _Update(delegate(SimulatedDvrStore.Dvr dvr)
             {
-                for (int i = 0; i < resolutions.Length && i < dvr.Cameras.Count; i++)
+                List<int> targets = _Targets(dvr, resolutions.Length);
+                for (int i = 0; i < targets.Count; i++)
                 {
-                    dvr.Cameras[i].Resolution = (resolutions[i] == 1) ? 1 : 0;
+                    dvr.Cameras[targets[i]].Resolution = (resolutions[i] == 1) ? 1 : 0;
                 }
             });
         }
@@ -683,6 +700,29 @@ namespace SafeGuard.ClipServer
                 result[i] = flags[i];
             }
             return result;
+        }
+
+        /// <summary>
+        /// The camera each element of a camera-setup array applies to: element n is camera n, except that
+        /// an array as long as the count of enabled cameras (and shorter than the camera count) lists the
+        /// enabled cameras in order, as the client's Change Camera Settings sends only the cameras it shows.
+        /// </summary>
+        private static List<int> _Targets(SimulatedDvrStore.Dvr dvr, int length)
+        {
+            List<int> enabled = new List<int>();
+            List<int> targets = new List<int>();
+            for (int i = 0; i < dvr.Cameras.Count; i++)
+            {
+                if (dvr.Cameras[i].Enabled)
+                {
+                    enabled.Add(i);
+                }
+                if (i < length)
+                {
+                    targets.Add(i);
+                }
+            }
+            return (length < dvr.Cameras.Count && length == enabled.Count) ? enabled : targets;
         }
 
         /// <summary>0 "analog", 1 "main", 2 "network", -1 anything else.</summary>

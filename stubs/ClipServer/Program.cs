@@ -40,6 +40,7 @@ namespace SafeGuard.ClipServer
             ClipStatusService service = new ClipStatusService(dvr.Serial);
             WCFServerHelper<IClipStatus> server = new WCFServerHelper<IClipStatus>();
             server.ServiceName = service_name;
+            server.IPAddress = dvr.Address;
             server.Port = dvr.ClipPort;
             server.MaximumMessageSize = int.MaxValue;
             if (!server.Start(service, typeof(IClipStatus)))

@@ -215,7 +215,8 @@ namespace SafeGuard.Server.Divis
         /// <summary>Returns the site index for the serial number or IP; sets cp.SiteKey to the serial.</summary>
         public int AddSite(ConnectionParameters cp)
         {
-            SimulatedDvrStore.Dvr dvr = SimulatedDvrStore.FindDvr(cp.IPAddress) ?? SimulatedDvrStore.FindDvr(cp.SerialNumber);
+            // The serial comes first: several simulated DVRs may share one loopback address.
+            SimulatedDvrStore.Dvr dvr = SimulatedDvrStore.FindDvr(cp.SerialNumber) ?? SimulatedDvrStore.FindDvr(cp.IPAddress);
             string key = dvr != null ? dvr.Serial : (string.IsNullOrEmpty(cp.SerialNumber) ? cp.IPAddress : cp.SerialNumber);
             cp.SiteKey = key;
             lock (_lock)
@@ -338,7 +339,7 @@ namespace SafeGuard.Server.Divis
 
         private ConnectionStateInfo _Login(int site, string user, string pw, bool search)
         {
-            string address;
+            string address, key;
             lock (_lock)
             {
                 if (site < 0 || site >= _sites.Count)
@@ -346,8 +347,9 @@ namespace SafeGuard.Server.Divis
                     return (ConnectionStateInfo)_NoDvr;
                 }
                 address = _sites[site].Address;
+                key = _sites[site].Key;
             }
-            SimulatedDvrStore.Dvr dvr = _FindLocalDvr(address);
+            SimulatedDvrStore.Dvr dvr = _FindLocalDvr(address, key);
             if (dvr == null)
             {
                 return (ConnectionStateInfo)_NoDvr;
@@ -365,8 +367,8 @@ namespace SafeGuard.Server.Divis
             return ConnectionStateInfo.CONNECTION_LIVE;
         }
 
-        /// <summary>The DVR entry that names this address, if the address resolves to this machine.</summary>
-        private static SimulatedDvrStore.Dvr _FindLocalDvr(string address)
+        /// <summary>The DVR entry that names this address (the site key's entry first), if the address resolves to this machine.</summary>
+        private static SimulatedDvrStore.Dvr _FindLocalDvr(string address, string key)
         {
             if (string.IsNullOrEmpty(address))
             {
@@ -375,7 +377,11 @@ namespace SafeGuard.Server.Divis
             try
             {
                 IPAddress[] resolved = Dns.GetHostAddresses(address.Trim());
-                SimulatedDvrStore.Dvr dvr = SimulatedDvrStore.FindDvr(address);
+                SimulatedDvrStore.Dvr dvr = SimulatedDvrStore.FindDvr(key);
+                if (dvr == null || !string.Equals(dvr.Address, address.Trim(), StringComparison.OrdinalIgnoreCase))
+                {
+                    dvr = SimulatedDvrStore.FindDvr(address);
+                }
                 if (dvr == null)
                 {
                     // A host name may name the entry's address.
@@ -716,7 +722,7 @@ namespace SafeGuard.Server.Divis
             {
                 return SimulatedDvrStore.FindDvr(serial);
             }
-            string address;
+            string address, key;
             lock (_lock)
             {
                 if (site < 0 || site >= _sites.Count)
@@ -724,8 +730,9 @@ namespace SafeGuard.Server.Divis
                     return null;
                 }
                 address = _sites[site].Address;
+                key = _sites[site].Key;
             }
-            return _FindLocalDvr(address);
+            return _FindLocalDvr(address, key);
         }
 
         private bool _GetChannel(int ch, out SimulatedDvrStore.Dvr dvr, out SimulatedDvrStore.Camera cam)

@@ -247,30 +247,35 @@ namespace SafeGuard.Server.Divis.ClientUtilities
             {
                 return;
             }
-            for (int attempt = 0; attempt < 5; attempt++)
+            // Read under the mutex too: on Windows, _Write's delete and move fail while another process has the file open.
+            _WithMutex(delegate
             {
-                try
+                for (int attempt = 0; attempt < 5; attempt++)
                 {
-                    using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                    try
                     {
-                        _state = (State)new DataContractSerializer(typeof(State)).ReadObject(fs);
+                        stamp = File.GetLastWriteTimeUtc(path);
+                        using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                        {
+                            _state = (State)new DataContractSerializer(typeof(State)).ReadObject(fs);
+                        }
+                        _last_write = stamp;
+                        return;
                     }
-                    _last_write = stamp;
-                    return;
+                    catch (IOException)
+                    {
+                        Thread.Sleep(50);
+                    }
+                    catch (SerializationException)
+                    {
+                        Thread.Sleep(50);
+                    }
+                    catch (XmlException)
+                    {
+                        Thread.Sleep(50);
+                    }
                 }
-                catch (IOException)
-                {
-                    Thread.Sleep(50);
-                }
-                catch (SerializationException)
-                {
-                    Thread.Sleep(50);
-                }
-                catch (XmlException)
-                {
-                    Thread.Sleep(50);
-                }
-            }
+            });
             if (_state == null)
             {
                 _state = CreateDefault();
