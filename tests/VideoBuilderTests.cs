@@ -136,5 +136,31 @@ namespace SafeGuard.Tests
             Assert.True(result, message);
             Assert.True(File.Exists(output));
         }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void CompatibilityBuild_ReportsWhetherTheOutputExists(bool exists)
+        {
+            string output = Path.Combine(_NewFolder(), "stream.mp4");
+            if (exists)
+            {
+                File.WriteAllBytes(output, _Frame(1));
+            }
+            VideoBuilder vb = new VideoBuilder();
+            vb.VideoOutputFile = output;
+            List<bool> progress = new List<bool>();
+            List<bool> complete = new List<bool>();
+            ManualResetEvent done = new ManualResetEvent(false);
+            vb.BuildProgress += (s, e) => progress.Add(e.Success && e.PercentDone == 100);
+            vb.BuildComplete += (s, e) => { complete.Add(e.Success); if (e.PercentDone == 100) { done.Set(); } };
+
+            string id;
+            Assert.True(vb.CompatibilityBeginBuildForStreamBuild(out id));
+            Assert.True(done.WaitOne(20000));
+
+            Assert.Equal(new bool[] { exists }, progress.ToArray());
+            Assert.Equal(exists ? new bool[] { true } : new bool[] { false, false }, complete.ToArray());
+        }
     }
 }
