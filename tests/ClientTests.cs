@@ -44,6 +44,28 @@ namespace SafeGuard.Tests
         }
 
         [Fact]
+        public void MultiSiteGroup_GivesSitesAndChannelAssignments_FromLastLogin()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "sgconfig_" + Guid.NewGuid().ToString("N")));
+            UILoginParameters login = new UILoginParameters();
+            login.ConnectionInfo.SiteName = "Home";
+            login.ConnectionInfo.SerialNumber = "SG0001";
+            login.ConnectionInfo.Username = "admin";
+            new LocalSavedSettings().Set(LocalSavedSettings.SettingCategory.LastLogin, login);
+            MultiSiteManager groups = new MultiSiteManager();
+
+            groups.AddCameras("Lobby", "Home", new int[] { 3, 5 });
+            groups.AddCameras("Lobby", "Unknown site", new int[] { 1 });
+
+            Dictionary<int, UILoginParameters> sites = groups.GetSites("Lobby");
+            Assert.Single(sites);
+            Assert.Equal("SG0001", sites[0].ConnectionInfo.SerialNumber);
+            Assert.Equal(-1, sites[0].SiteIndex);
+            Dictionary<int, Dictionary<int, int>> channels = groups.GetCameraAssigments("Lobby", sites);
+            Assert.Equal(new Dictionary<int, int> { { 0, 3 }, { 1, 5 } }, channels[0]);
+        }
+
+        [Fact]
         public void FramesPerSecond_AveragesFramesPerCamera()
         {
             FramesPerSecond fps = new FramesPerSecond();
