@@ -373,7 +373,7 @@ namespace SafeGuard.Server.Divis.ClientUtilities
             }
             foreach (User user in dvr.Users)
             {
-                if (string.Equals(user.Name, name, StringComparison.OrdinalIgnoreCase) && user.Password == (password ?? ""))
+                if (string.Equals(user.Name, name, StringComparison.Ordinal) && user.Password == (password ?? ""))
                 {
                     return user;
                 }

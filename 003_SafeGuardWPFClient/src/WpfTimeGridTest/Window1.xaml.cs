@@ -520,22 +520,36 @@ namespace WpfTimeGridTest
             DisconnectLive();
             if(!_search_ui.IsConnected())
             {
-                _search_ui.ConnectSearch(_login_param, _live_ui.GetCameraNames(), _divis.GetInactiveCameras(_login_param.SiteIndex), 0, false);
+                if (multisite)
+                {
+                    int key = _multi_ui.GetSiteKeyFromChannel(_multi_ui.GetSelectedChannel());
+                    _search_ui.MultiSite = true;
+                    _search_ui.ConnectSearch(login_param_multisite[key], _multi_ui.GetCameraNames(key), _divis.GetInactiveCameras(login_param_multisite[key].SiteIndex), 0, false);
+                }
+                else
+                {
+                    _search_ui.ConnectSearch(_login_param, _live_ui.GetCameraNames(), _divis.GetInactiveCameras(_login_param.SiteIndex), 0, false);
+                }
             }
             tabItemSearch.IsSelected = _search_ui.GotoDateWithProgressDialog(e);
         }
 
         private void btnBookmark_Click(object sender, RoutedEventArgs e)
         {
+            UILoginParameters lp = _login_param;
+            if (multisite)
+            {
+                lp = login_param_multisite[_multi_ui.GetSiteKeyFromChannel(_multi_ui.GetSelectedChannel())];
+            }
 
             // A bookmark needs a displayed image and backup rights; a missing image gets "Please
             // Select a time", no rights the not-authorized notice.
-            if (imageDisplay.Source != null && _login_param.AllowBackup)
+            if (imageDisplay.Source != null && lp.AllowBackup)
             {
                 _search_ui.StopButtonClicked();
                 // The displayed image's Tag holds the BookmarkDetails for the frame on screen.
                 BookmarkDetails details = (BookmarkDetails)imageDisplay.Tag;
-                details.ConnectionInformation = _login_param.ConnectionInfo;
+                details.ConnectionInformation = lp.ConnectionInfo;
                 ImageLayoutParameters layout = new ImageLayoutParameters();
                 layout.Overlay = false;
                 // Bookmarks are fixed at 640x480 with no overlay; the thumbnail is 177x100, the
@@ -572,7 +586,7 @@ namespace WpfTimeGridTest
             }
             else //user not authorized to backup, explain to them
             {
-                if (!_login_param.AllowBackup)
+                if (!lp.AllowBackup)
                 {
                     _DisplayNotAuthorized();
                 }
@@ -585,7 +599,12 @@ namespace WpfTimeGridTest
 
         private void btnSaveStill_Click(object sender, RoutedEventArgs e)
         {
-            if(_login_param.AllowBackup)
+            UILoginParameters lp = _login_param;
+            if (multisite)
+            {
+                lp = login_param_multisite[_multi_ui.GetSiteKeyFromChannel(_multi_ui.GetSelectedChannel())];
+            }
+            if(lp.AllowBackup)
             {
                 _search_ui.StopButtonClicked();
 
@@ -1202,6 +1221,7 @@ namespace WpfTimeGridTest
             }
             else
             {
+                _multi_ui.DisplayFPS = options.ShowFPS;
                 TextBoxConnectionInfo.Text = String.Empty;
             }
         }
