@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace SafeGuard.Utilities
 {
     /// <summary>
-    /// The process arguments as a case-insensitive map. Accepts key, /key, -key and key=value
-    /// (a key without a value maps to an empty string); the program path is skipped.
+    /// The process arguments as a case-insensitive set of keys (each maps to an empty string).
+    /// Accepts key, /key and -key; the program path is skipped.
     /// </summary>
     public class Commandline
     {
@@ -21,16 +21,7 @@ namespace SafeGuard.Utilities
                 {
                     continue;
                 }
-
-                string value = string.Empty;
-                int equals = arg.IndexOf('=');
-                if (equals >= 0)
-                {
-                    value = arg.Substring(equals + 1);
-                    arg = arg.Substring(0, equals);
-                }
-
-                _arguments[arg] = value;
+                _arguments[arg] = string.Empty;
             }
         }
 

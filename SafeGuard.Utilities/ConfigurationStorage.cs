@@ -17,11 +17,6 @@ namespace SafeGuard.Utilities
         #region Private Fields
 
         private string _application_name = "SafeGuard";
-        private bool _auto_save = true;
-        /// <summary>
-        /// Values set while AutoSave is off; they live only in this instance.
-        /// </summary>
-        private Dictionary<string, byte[]> _unsaved = new Dictionary<string, byte[]>();
         private Serialize _serializer = new Serialize();
 
         #endregion
@@ -34,12 +29,9 @@ namespace SafeGuard.Utilities
         }
 
         /// <summary>
-        /// True (default): each Set writes the file. False: Set keeps the value in this instance only.
+        /// Set true by every caller: each Set writes the file.
         /// </summary>
-        public bool AutoSave
-        {
-            set { _auto_save = value; }
-        }
+        public bool AutoSave { get; set; }
 
         private string _FileName
         {
@@ -56,7 +48,7 @@ namespace SafeGuard.Utilities
 
         public bool Exists(string key)
         {
-            return _unsaved.ContainsKey(key) || _Read().ContainsKey(key);
+            return _Read().ContainsKey(key);
         }
 
         /// <summary>
@@ -65,10 +57,7 @@ namespace SafeGuard.Utilities
         public object Get(string key)
         {
             byte[] data;
-            if (!_unsaved.TryGetValue(key, out data))
-            {
-                _Read().TryGetValue(key, out data);
-            }
+            _Read().TryGetValue(key, out data);
 
             object retVal = null;
             try
@@ -89,14 +78,6 @@ namespace SafeGuard.Utilities
         public void Set(string key, object value)
         {
             byte[] data = _serializer.ToArray(value);
-
-            if (!_auto_save)
-            {
-                _unsaved[key] = data;
-                return;
-            }
-
-            _unsaved.Remove(key);
             using (Mutex m = _CreateMutex())
             {
                 bool owned = _Acquire(m);

@@ -14,7 +14,7 @@ namespace SafeGuard.WPF.UI
     /// </summary>
     public class AsynchronousGetServerBookmarks
     {
-        private class _State
+        private class State
         {
             public DivisHighLevelAPI.ConnectionParameters.VideoClipServerInfo Server;
             public List<BookmarkDetails> Bookmarks = new List<BookmarkDetails>();
@@ -25,7 +25,7 @@ namespace SafeGuard.WPF.UI
         /// </summary>
         public bool GetBookmarks(Window MainWindow, UILoginParameters login_param, BookmarkManager manager)
         {
-            _State state = new _State();
+            State state = new State();
             state.Server = login_param.ConnectionInfo.VideoClipServer;
             if (state.Server == null)
             {
@@ -53,7 +53,7 @@ namespace SafeGuard.WPF.UI
         /// </summary>
         private bool _DoGetBookmarks(object state, ProgressSplash.ProgressUIUpdateCallbackDelegate async_cb)
         {
-            _State info = (_State)state;
+            State info = (State)state;
             bool result = false;
             WCFClientHelper<IClipStatus> client = new WCFClientHelper<IClipStatus>();
             client.IPAddress = info.Server.IPAddress;

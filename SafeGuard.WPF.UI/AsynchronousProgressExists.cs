@@ -11,7 +11,7 @@ namespace SafeGuard.WPF.UI
     /// </summary>
     public class AsynchronousProgressExists
     {
-        private class _State
+        private class State
         {
             public DivisHighLevelAPI.ConnectionParameters.VideoClipServerInfo Server;
             public string ID;
@@ -24,12 +24,7 @@ namespace SafeGuard.WPF.UI
         /// </summary>
         public bool ProgressExists(Window MainWindow, DivisHighLevelAPI.ConnectionParameters.VideoClipServerInfo server, BookmarkDetails bookmark)
         {
-            if (server == null || bookmark == null)
-            {
-                return false;
-            }
-
-            _State state = new _State();
+            State state = new State();
             state.Server = server;
             state.ID = bookmark.ID;
 
@@ -46,7 +41,7 @@ namespace SafeGuard.WPF.UI
         /// </summary>
         private bool _DoProgressExists(object state, ProgressSplash.ProgressUIUpdateCallbackDelegate async_cb)
         {
-            _State info = (_State)state;
+            State info = (State)state;
             WCFClientHelper<IClipStatus> client = new WCFClientHelper<IClipStatus>();
             client.IPAddress = info.Server.IPAddress;
             client.Port = info.Server.Port;

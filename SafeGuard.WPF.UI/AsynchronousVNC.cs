@@ -3,13 +3,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Windows;
-using SafeGuard.Utilities;
 
 namespace SafeGuard.WPF.UI
 {
     /// <summary>
     /// Checks that the DVR answers on ConnectionInfo.SetupPort, then starts a VNC viewer with
-    /// "host::port". The viewer is the "VNCViewer" setting (WPFCLIENT storage) or vncviewer.exe on PATH.
+    /// "host::port". The viewer is vncviewer.exe on PATH.
     /// </summary>
     public class AsynchronousVNC
     {
@@ -43,7 +42,7 @@ namespace SafeGuard.WPF.UI
             string viewer = _FindViewer();
             if (viewer == null)
             {
-                MessageBoxSafeguard.Show(owner, "No VNC viewer was found." + Environment.NewLine + "Put vncviewer.exe on the PATH or set the \"VNCViewer\" setting to the viewer's path.");
+                MessageBoxSafeguard.Show(owner, "No VNC viewer was found." + Environment.NewLine + "Put vncviewer.exe on the PATH.");
                 return false;
             }
 
@@ -87,14 +86,6 @@ namespace SafeGuard.WPF.UI
 
         private string _FindViewer()
         {
-            ConfigurationStorage storage = new ConfigurationStorage();
-            storage.ApplicationName = "WPFCLIENT";
-            string configured = storage.Get("VNCViewer") as string;
-            if (!string.IsNullOrEmpty(configured) && File.Exists(configured))
-            {
-                return configured;
-            }
-
             string path = Environment.GetEnvironmentVariable("PATH");
             if (path != null)
             {

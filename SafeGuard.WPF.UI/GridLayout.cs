@@ -344,7 +344,7 @@ namespace SafeGuard.WPF.UI
         }
 
         /// <summary>
-        /// Applies CaptionLayout to every tile: the corner of CaptionPosition; no captions without Overlay.
+        /// Applies CaptionLayout to every tile: captions at the top left; none without Overlay.
         /// </summary>
         public void SetCaptionProperties()
         {
@@ -367,6 +367,8 @@ namespace SafeGuard.WPF.UI
             t.Caption.FontSize = 11;
             t.Caption.Padding = new Thickness(2, 0, 2, 0);
             t.Caption.IsHitTestVisible = false;
+            t.Caption.HorizontalAlignment = HorizontalAlignment.Left;
+            t.Caption.VerticalAlignment = VerticalAlignment.Top;
             t.Caption.Background = new SolidColorBrush(Color.FromArgb(0x80, 0, 0, 0));
 
             Grid inner = new Grid();
@@ -390,13 +392,6 @@ namespace SafeGuard.WPF.UI
 
         private void _ApplyCaptionLayout(Tile t)
         {
-            int pos = _caption_layout.CaptionPosition;
-            bool top = (pos == 0) || (pos == 1);
-            bool right = (pos == 1) || (pos == 3);
-
-            t.Caption.HorizontalAlignment = right ? HorizontalAlignment.Right : HorizontalAlignment.Left;
-            t.Caption.VerticalAlignment = top ? VerticalAlignment.Top : VerticalAlignment.Bottom;
-            t.Caption.TextAlignment = right ? TextAlignment.Right : TextAlignment.Left;
             t.Caption.Visibility = _caption_layout.Overlay ? Visibility.Visible : Visibility.Collapsed;
         }
 

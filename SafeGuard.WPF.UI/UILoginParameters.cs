@@ -26,13 +26,10 @@ namespace SafeGuard.WPF.UI
 
         #region Properties
 
-        /// <summary>
-        /// Never null: setting null stores empty connection details.
-        /// </summary>
         public DivisHighLevelAPI.ConnectionParameters ConnectionInfo
         {
             get { return _connection_info; }
-            set { _connection_info = value ?? new DivisHighLevelAPI.ConnectionParameters(); }
+            set { _connection_info = value; }
         }
 
         /// <summary>

@@ -33,11 +33,6 @@ namespace SafeGuard.WPF.UI
             {
                 return (Selection != null) && (Selection.ToString() == "MenuTitle");
             }
-
-            public override string ToString()
-            {
-                return Header;
-            }
         }
 
         /// <summary>

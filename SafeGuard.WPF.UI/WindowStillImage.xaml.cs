@@ -68,7 +68,6 @@ namespace SafeGuard.WPF.UI
             checkBoxDate.IsChecked = layout.ShowDate;
             checkBoxTime.IsChecked = layout.ShowTime;
             checkBoxSiteName.IsChecked = layout.ShowSiteName;
-            comboBoxPosition.SelectedIndex = Math.Max(0, Math.Min(3, layout.CaptionPosition));
             textBoxHeader.Text = layout.HeaderText ?? string.Empty;
             textBoxFooter.Text = layout.FooterText ?? string.Empty;
             sliderQuality.Value = ((layout.Quality >= 1) && (layout.Quality <= 100)) ? layout.Quality : 90;
@@ -181,7 +180,6 @@ namespace SafeGuard.WPF.UI
             layout.ShowDate = checkBoxDate.IsChecked == true;
             layout.ShowTime = checkBoxTime.IsChecked == true;
             layout.ShowSiteName = checkBoxSiteName.IsChecked == true;
-            layout.CaptionPosition = Math.Max(0, comboBoxPosition.SelectedIndex);
             layout.HeaderText = textBoxHeader.Text;
             layout.FooterText = textBoxFooter.Text;
             layout.Quality = (int)sliderQuality.Value;
@@ -208,8 +206,8 @@ namespace SafeGuard.WPF.UI
         }
 
         /// <summary>
-        /// The snapshot at the chosen resolution with the header (top centre), the captions (in the
-        /// CaptionPosition corner; none without Overlay) and the footer (bottom centre) drawn on it.
+        /// The snapshot at the chosen resolution with the header (top centre), the captions (top left,
+        /// under the header; none without Overlay) and the footer (bottom centre) drawn on it.
         /// </summary>
         private BitmapSource _RenderStill(ImageLayoutParameters layout)
         {
@@ -241,8 +239,6 @@ namespace SafeGuard.WPF.UI
             FormattedText header = _allow_header_footer ? _MakeText(layout.HeaderText, font_size) : null;
             FormattedText footer = _allow_header_footer ? _MakeText(layout.FooterText, font_size) : null;
             FormattedText caption = _MakeText(string.Join(Environment.NewLine, _GetCaptionText(layout)), font_size);
-            bool caption_top = (layout.CaptionPosition == 0) || (layout.CaptionPosition == 1);
-            TextAlignment caption_align = ((layout.CaptionPosition == 1) || (layout.CaptionPosition == 3)) ? TextAlignment.Right : TextAlignment.Left;
 
             DrawingVisual visual = new DrawingVisual();
             using (DrawingContext dc = visual.RenderOpen())
@@ -250,16 +246,8 @@ namespace SafeGuard.WPF.UI
                 dc.DrawImage(snapshot, new Rect(0, 0, width, height));
 
                 double y = _DrawText(dc, header, width, 0, TextAlignment.Center);
-                if (caption_top)
-                {
-                    _DrawText(dc, caption, width, y, caption_align);
-                }
-                y = height - _TextHeight(footer);
-                _DrawText(dc, footer, width, y, TextAlignment.Center);
-                if (!caption_top)
-                {
-                    _DrawText(dc, caption, width, y - _TextHeight(caption), caption_align);
-                }
+                _DrawText(dc, caption, width, y, TextAlignment.Left);
+                _DrawText(dc, footer, width, height - _TextHeight(footer), TextAlignment.Center);
             }
 
             RenderTargetBitmap rtb = new RenderTargetBitmap((int)Math.Ceiling(width), (int)Math.Ceiling(height), 96, 96, PixelFormats.Pbgra32);
@@ -296,17 +284,13 @@ namespace SafeGuard.WPF.UI
             {
                 x = (width - text.Width) / 2;
             }
-            if (align == TextAlignment.Right)
-            {
-                x = width - text.Width - 4;
-            }
             dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(0x80, 0, 0, 0)), null, new Rect(x - 2, y, text.Width + 4, text.Height + 4));
             dc.DrawText(text, new Point(x, y + 2));
             return y + _TextHeight(text);
         }
 
         /// <summary>
-        /// Asks for a file and writes the still (JPEG at layout.Quality, PNG or BMP by extension).
+        /// Asks for a file and writes the still as JPEG at layout.Quality.
         /// False when the user cancels or the write fails.
         /// </summary>
         private bool _SaveStill(ImageLayoutParameters layout)
@@ -327,35 +311,16 @@ namespace SafeGuard.WPF.UI
             }
             sfd.FileName = name;
             sfd.DefaultExt = ".jpg";
-            sfd.Filter = "JPEG Image (*.jpg)|*.jpg|PNG Image (*.png)|*.png|Bitmap Image (*.bmp)|*.bmp";
+            sfd.Filter = "JPEG Image (*.jpg)|*.jpg";
             sfd.OverwritePrompt = true;
             if (sfd.ShowDialog(this) != true)
             {
                 return false;
             }
 
-            BitmapEncoder encoder;
-            string extension = Path.GetExtension(sfd.FileName).ToLowerInvariant();
-            if (extension == ".png")
-            {
-                encoder = new PngBitmapEncoder();
-                encoder.Frames.Add(BitmapFrame.Create(still));
-            }
-            else
-            {
-                BitmapSource opaque = new FormatConvertedBitmap(still, PixelFormats.Bgr24, null, 0);
-                if (extension == ".bmp")
-                {
-                    encoder = new BmpBitmapEncoder();
-                }
-                else
-                {
-                    JpegBitmapEncoder jpeg = new JpegBitmapEncoder();
-                    jpeg.QualityLevel = Math.Max(1, Math.Min(100, layout.Quality));
-                    encoder = jpeg;
-                }
-                encoder.Frames.Add(BitmapFrame.Create(opaque));
-            }
+            JpegBitmapEncoder encoder = new JpegBitmapEncoder();
+            encoder.QualityLevel = Math.Max(1, Math.Min(100, layout.Quality));
+            encoder.Frames.Add(BitmapFrame.Create(new FormatConvertedBitmap(still, PixelFormats.Bgr24, null, 0)));
 
             try
             {

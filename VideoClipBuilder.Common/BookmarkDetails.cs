@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.ComponentModel;
 using System.IO;
-using System.Windows;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SafeGuard.Server.Divis;
 
@@ -60,7 +58,7 @@ namespace VideoClipBuilder.Common
         }
 
         /// <summary>
-        /// The thumbnail, an ImageSource. Setting it stores a PNG copy; reading it returns a
+        /// The thumbnail, a BitmapSource. Setting it stores a PNG copy; reading it returns a
         /// frozen decode of that copy. Declared dynamic so that no member signature names a
         /// WPF type: Mono's BinaryFormatter resolves every instance method signature of a
         /// serialized type and fails on PresentationCore. Callers that read it need a
@@ -88,24 +86,9 @@ namespace VideoClipBuilder.Common
             set
             {
                 byte[] png = null;
-                ImageSource image = (ImageSource)(object)value;
-                if (image != null)
+                BitmapSource source = (BitmapSource)(object)value;
+                if (source != null)
                 {
-                    BitmapSource source = image as BitmapSource;
-                    if (source == null)
-                    {
-                        // Not a bitmap (a drawing, for example): render it first.
-                        int width = Math.Max(1, (int)Math.Ceiling(image.Width));
-                        int height = Math.Max(1, (int)Math.Ceiling(image.Height));
-                        DrawingVisual visual = new DrawingVisual();
-                        using (DrawingContext dc = visual.RenderOpen())
-                        {
-                            dc.DrawImage(image, new Rect(0, 0, width, height));
-                        }
-                        RenderTargetBitmap target = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
-                        target.Render(visual);
-                        source = target;
-                    }
                     PngBitmapEncoder encoder = new PngBitmapEncoder();
                     encoder.Frames.Add(BitmapFrame.Create(source));
                     using (MemoryStream ms = new MemoryStream())

@@ -22,9 +22,6 @@ namespace VideoClipBuilder.Common
 
         public bool ShowSiteName { get; set; }
 
-        /// <summary>0 top-left, 1 top-right, 2 bottom-left, 3 bottom-right.</summary>
-        public int CaptionPosition { get; set; }
-
         public string HeaderText { get; set; }
 
         public string FooterText { get; set; }
@@ -46,7 +43,6 @@ namespace VideoClipBuilder.Common
             ShowDate = true;
             ShowTime = true;
             ShowSiteName = false;
-            CaptionPosition = 0;
             HeaderText = string.Empty;
             FooterText = string.Empty;
             Quality = 90;

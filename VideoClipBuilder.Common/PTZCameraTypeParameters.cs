@@ -3,8 +3,7 @@ using System;
 namespace VideoClipBuilder.Common
 {
     /// <summary>
-    /// A PTZ camera type, or the PTZ setup of one camera: the type name, the PTZ id, the
-    /// address and the protocol.
+    /// A PTZ camera type, or the PTZ setup of one camera: the type name and the PTZ id.
     /// </summary>
     [Serializable]
     public class PTZCameraTypeParameters
@@ -13,15 +12,9 @@ namespace VideoClipBuilder.Common
 
         public int PTZid { get; set; }
 
-        public string Address { get; set; }
-
-        public string Protocol { get; set; }
-
         public PTZCameraTypeParameters()
         {
             Name = string.Empty;
-            Address = string.Empty;
-            Protocol = string.Empty;
         }
     }
 }

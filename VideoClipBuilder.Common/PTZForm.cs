@@ -6,19 +6,16 @@ using System.Windows.Forms;
 namespace VideoClipBuilder.Common
 {
     /// <summary>
-    /// Edits one camera's PTZ setup: the type (from the DVR's supported types), the PTZ id,
-    /// the address and the protocol. OK returns DialogResult.OK.
+    /// Edits one camera's PTZ setup: the type (from the DVR's supported types) and the PTZ id.
+    /// OK returns DialogResult.OK.
     /// </summary>
     public class PTZForm : Form
     {
         #region Private Fields
 
-        private List<PTZCameraTypeParameters> _details;
         private PTZCameraTypeParameters _original;
         private ComboBox _combo_type;
         private NumericUpDown _numeric_id;
-        private TextBox _text_address;
-        private TextBox _text_protocol;
 
         #endregion
 
@@ -32,9 +29,7 @@ namespace VideoClipBuilder.Common
                 PTZCameraTypeParameters now = GetPTZInformation();
                 return _original == null ||
                     now.Name != _original.Name ||
-                    now.PTZid != _original.PTZid ||
-                    now.Address != (_original.Address ?? string.Empty) ||
-                    now.Protocol != (_original.Protocol ?? string.Empty);
+                    now.PTZid != _original.PTZid;
             }
         }
 
@@ -47,14 +42,12 @@ namespace VideoClipBuilder.Common
         /// </summary>
         public PTZForm(string[] types, List<PTZCameraTypeParameters> details)
         {
-            _details = (details == null) ? new List<PTZCameraTypeParameters>() : details;
-
             Text = "PTZ Setup";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             MinimizeBox = false;
             ShowInTaskbar = false;
-            ClientSize = new Size(300, 160);
+            ClientSize = new Size(300, 104);
 
             _combo_type = new ComboBox();
             _combo_type.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -62,7 +55,6 @@ namespace VideoClipBuilder.Common
             {
                 _combo_type.Items.AddRange(types);
             }
-            _combo_type.SelectedIndexChanged += _combo_type_SelectedIndexChanged;
             _AddRow("Type:", _combo_type, 0);
 
             _numeric_id = new NumericUpDown();
@@ -70,22 +62,16 @@ namespace VideoClipBuilder.Common
             _numeric_id.Maximum = 999;
             _AddRow("PTZ id:", _numeric_id, 1);
 
-            _text_address = new TextBox();
-            _AddRow("Address:", _text_address, 2);
-
-            _text_protocol = new TextBox();
-            _AddRow("Protocol:", _text_protocol, 3);
-
             Button ok = new Button();
             ok.Text = "OK";
             ok.DialogResult = DialogResult.OK;
-            ok.Location = new Point(132, 128);
+            ok.Location = new Point(132, 72);
             Controls.Add(ok);
 
             Button cancel = new Button();
             cancel.Text = "Cancel";
             cancel.DialogResult = DialogResult.Cancel;
-            cancel.Location = new Point(213, 128);
+            cancel.Location = new Point(213, 72);
             Controls.Add(cancel);
 
             AcceptButton = ok;
@@ -111,8 +97,6 @@ namespace VideoClipBuilder.Common
             }
             _combo_type.SelectedIndex = index;
             _numeric_id.Value = Math.Max(_numeric_id.Minimum, Math.Min(_numeric_id.Maximum, info.PTZid));
-            _text_address.Text = info.Address ?? string.Empty;
-            _text_protocol.Text = info.Protocol ?? string.Empty;
             _original = GetPTZInformation();
         }
 
@@ -122,8 +106,6 @@ namespace VideoClipBuilder.Common
             PTZCameraTypeParameters info = new PTZCameraTypeParameters();
             info.Name = (_combo_type.SelectedItem == null) ? string.Empty : _combo_type.SelectedItem.ToString();
             info.PTZid = (int)_numeric_id.Value;
-            info.Address = _text_address.Text;
-            info.Protocol = _text_protocol.Text;
             return info;
         }
 
@@ -142,20 +124,6 @@ namespace VideoClipBuilder.Common
             control.Location = new Point(90, 12 + row * 28);
             control.Width = 198;
             Controls.Add(control);
-        }
-
-        /// <summary>A newly picked type brings its protocol, and its address when none is entered.</summary>
-        private void _combo_type_SelectedIndexChanged(object sender, EventArgs e)
-        {
-            int index = _combo_type.SelectedIndex;
-            if (index >= 0 && index < _details.Count && _details[index] != null)
-            {
-                _text_protocol.Text = _details[index].Protocol ?? string.Empty;
-                if (_text_address.Text.Length == 0)
-                {
-                    _text_address.Text = _details[index].Address ?? string.Empty;
-                }
-            }
         }
 
         #endregion

@@ -20,7 +20,6 @@ namespace VideoClipBuilder.Common
         private string[] _camera_names;
         private List<UserInfo> _users = new List<UserInfo>();
         private UserInfo _current;
-        private bool _updating;
 
         private ListBox _list_users;
         private TextBox _text_name;
@@ -62,7 +61,6 @@ namespace VideoClipBuilder.Common
 
             _text_name = new TextBox();
             _AddLabelled("Name:", _text_name, 12);
-            _text_name.TextChanged += _text_name_TextChanged;
             _text_password = new TextBox();
             _text_password.UseSystemPasswordChar = true;
             _AddLabelled("Password:", _text_password, 40);
@@ -227,9 +225,7 @@ namespace VideoClipBuilder.Common
             _check_ptz.Enabled = _check_search.Enabled = _check_settings.Enabled = _check_backup.Enabled = enable;
             _list_cameras.Enabled = enable;
 
-            _updating = true;
             _text_name.Text = enable ? user.Name : string.Empty;
-            _updating = false;
             _text_password.Text = enable ? user.Password : string.Empty;
             _check_ptz.Checked = enable && user.Authority.PTZControl;
             _check_search.Checked = enable && user.Authority.Search;
@@ -244,26 +240,9 @@ namespace VideoClipBuilder.Common
 
         private void _list_users_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (_updating)
-            {
-                return;
-            }
             _StoreCurrent();
             int index = _list_users.SelectedIndex;
             _ShowUser((index >= 0 && index < _users.Count) ? _users[index] : null);
-        }
-
-        /// <summary>Keeps the list entry in step with the name being typed.</summary>
-        private void _text_name_TextChanged(object sender, EventArgs e)
-        {
-            int index = _list_users.SelectedIndex;
-            if (_updating || _current == null || index < 0)
-            {
-                return;
-            }
-            _updating = true;
-            _list_users.Items[index] = _text_name.Text;
-            _updating = false;
         }
 
         private void _button_add_Click(object sender, EventArgs e)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using SafeGuard.Utilities;
 using SafeGuard.WPF.UI;
 using SafeGuard.WPFClient;
 using Xunit;
@@ -24,7 +25,6 @@ namespace SafeGuard.Tests
             Assert.False(writer.Exists(LocalSavedSettings.SettingCategory.ClientOptions));
 
             writer.Set(LocalSavedSettings.SettingCategory.ClientOptions, options);
-            writer.Set(LocalSavedSettings.SettingCategory.ScreenSplit, "9");
             writer.Set(LocalSavedSettings.SettingCategory.SelectedCamera, 5);
             writer.Set("SG0001_" + LocalSavedSettings.SettingCategory.CustomizedClipFilename, filename);
 
@@ -33,8 +33,6 @@ namespace SafeGuard.Tests
             Assert.True(reader.Exists(LocalSavedSettings.SettingCategory.ClientOptions));
             Assert.True(reader.Get("ClientOptions", out value));
             Assert.True(((ClientOptionsDataItem)value).ShowFPS);
-            Assert.True(reader.Get(LocalSavedSettings.SettingCategory.ScreenSplit, out value));
-            Assert.Equal("9", value);
             Assert.True(reader.Get(LocalSavedSettings.SettingCategory.SelectedCamera, out value));
             Assert.Equal(5, value);
             Assert.True(reader.Get("SG0001_CustomizedClipFilename", out value));
@@ -44,18 +42,26 @@ namespace SafeGuard.Tests
         }
 
         [Fact]
-        public void MultiSiteGroup_GivesSitesAndChannelAssignments_FromLastLogin()
+        public void MultiSiteGroup_GivesSitesAndChannelAssignments_FromStoredGroup()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "sgconfig_" + Guid.NewGuid().ToString("N")));
             UILoginParameters login = new UILoginParameters();
             login.ConnectionInfo.SiteName = "Home";
             login.ConnectionInfo.SerialNumber = "SG0001";
-            login.ConnectionInfo.Username = "admin";
-            new LocalSavedSettings().Set(LocalSavedSettings.SettingCategory.LastLogin, login);
+            login.SiteIndex = 4;
+            // The group as a site manager writes it: { group, site, camera } rows and each site's login.
+            ConfigurationStorage storage = new ConfigurationStorage();
+            storage.ApplicationName = "WPFCLIENT";
+            storage.AutoSave = true;
+            storage.Set("MultiSiteGroups", new List<string[]>
+            {
+                new string[] { "Lobby", "Home", "3" },
+                new string[] { "Other", "Home", "7" },
+                new string[] { "Lobby", "Unknown site", "1" },
+                new string[] { "Lobby", "Home", "5" }
+            });
+            storage.Set("MultiSiteLogins", new Dictionary<string, UILoginParameters> { { "Home", login } });
             MultiSiteManager groups = new MultiSiteManager();
-
-            groups.AddCameras("Lobby", "Home", new int[] { 3, 5 });
-            groups.AddCameras("Lobby", "Unknown site", new int[] { 1 });
 
             Dictionary<int, UILoginParameters> sites = groups.GetSites("Lobby");
             Assert.Single(sites);

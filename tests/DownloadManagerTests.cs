@@ -75,13 +75,10 @@ namespace SafeGuard.Tests
         }
 
         [Fact]
-        public void AddToAlreadySubmitted_KeepsExistingStatus_AndGetBookmarkFindsBothLists()
+        public void AddToAlreadySubmitted_KeepsExistingStatus()
         {
             DownloadClientBookmarkManager m = new DownloadClientBookmarkManager();
             m.RaiseStatusEvent = false;
-            BookmarkDetails pending = _Bookmark();
-            pending.OtherData["processclipdelay"] = 1;
-            m.Add(pending);
             BookmarkDetails submitted = _Bookmark();
             m.AddToAlreadySubmitted(submitted);
             Assert.Equal("Waiting For Status.", m.GetProgressFromLocalList(submitted.ID).StatusMessage);
@@ -90,26 +87,6 @@ namespace SafeGuard.Tests
             m.AddToAlreadySubmitted(submitted);
 
             Assert.Equal("Building 50%", m.GetProgressFromLocalList(submitted.ID).StatusMessage);
-            BookmarkDetails found;
-            Assert.True(m.GetBookmark(pending.ID, out found));
-            Assert.Same(pending, found);
-            Assert.True(m.GetBookmark(submitted.ID, out found));
-            Assert.Same(submitted, found);
-            Assert.False(m.GetBookmark("unknown", out found));
-            Assert.Null(found);
-        }
-
-        [Fact]
-        public void RemoveProgressFromLocalList_ForgetsStatus()
-        {
-            DownloadClientBookmarkManager m = new DownloadClientBookmarkManager();
-            BookmarkDetails b = _Bookmark();
-            b.OtherData["processclipdelay"] = 1;
-            m.Add(b);
-
-            m.RemoveProgressFromLocalList(b.ID);
-
-            Assert.Null(m.GetProgressFromLocalList(b.ID));
         }
 
         [Fact]

@@ -17,10 +17,8 @@ namespace SafeGuard.Tests
     /// </summary>
     public class FileTransferTests
     {
-        [Theory]
-        [InlineData(true, 128000)]
-        [InlineData(false, 0)]
-        public void QueuedDownload_FetchesServerFile_AndReportsSuccess(bool track_chunks, int chunk_size)
+        [Fact]
+        public void QueuedDownload_FetchesServerFile_AndReportsSuccess()
         {
             Environment.SetEnvironmentVariable("SAFEGUARD_STANDIN_STATE", Path.Combine(Path.GetTempPath(), "sgstate_" + Guid.NewGuid().ToString("N"), "dvr-state.xml"));
             byte[] clip = new byte[300000];
@@ -43,12 +41,12 @@ namespace SafeGuard.Tests
                 string local = Path.Combine(Path.GetTempPath(), progress.ID + ".mp4");
                 FileDownloadManager manager = new FileDownloadManager();
                 FileDownload download = new FileDownload();
-                download.TrackChunks = track_chunks;
+                download.TrackChunks = true;
                 TransferCompleteEventArgs result = null;
                 ManualResetEvent done = new ManualResetEvent(false);
                 download.TransferComplete += (s, e) => { result = e; done.Set(); };
 
-                download.Start(server, progress, local, chunk_size, false);
+                download.Start(server, progress, local, 128000, false);
                 manager.Add(download);
 
                 Assert.True(done.WaitOne(30000));

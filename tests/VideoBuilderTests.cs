@@ -111,15 +111,14 @@ namespace SafeGuard.Tests
         }
 
         [Theory]
-        [InlineData(VideoBuilder.VideoBuilderCodec.MPEG4, 0)]
-        [InlineData(VideoBuilder.VideoBuilderCodec.H264, 0)]
-        public void StreamBuild_ReturnsTrueWithFrameCount(VideoBuilder.VideoBuilderCodec codec, int bitrate)
+        [InlineData(VideoBuilder.VideoBuilderCodec.MPEG4)]
+        [InlineData(VideoBuilder.VideoBuilderCodec.H264)]
+        public void StreamBuild_ReturnsTrueWithFrameCount(VideoBuilder.VideoBuilderCodec codec)
         {
             string output = Path.Combine(_NewFolder(), "stream.mp4");
             VideoBuilder vb = new VideoBuilder();
             vb.VideoOutputFile = output;
             vb.Codec = codec;
-            vb.BitRate = bitrate;
             vb.OutputSize = new Size(160, 120);
 
             string id;

@@ -95,24 +95,6 @@ namespace SafeGuard.Utilities.CustomCollections
             }
         }
 
-        public override void Remove(object key)
-        {
-            lock (this.SyncRoot)
-            {
-                base.Remove(key);
-                _stamps.Remove(key);
-            }
-        }
-
-        public override void Clear()
-        {
-            lock (this.SyncRoot)
-            {
-                base.Clear();
-                _stamps.Clear();
-            }
-        }
-
         #endregion
 
         #region Private Methods

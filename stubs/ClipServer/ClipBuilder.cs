@@ -190,7 +190,7 @@ namespace SafeGuard.ClipServer
             return times.Count;
         }
 
-        /// <summary>Caption lines in the layout's corner, header text at the top, footer text at the bottom.</summary>
+        /// <summary>Caption lines at the top left, header text at the top, footer text at the bottom.</summary>
         private static void _DrawCaptions(Graphics g, Size size, ImageLayoutParameters layout, string[] lines)
         {
             using (Font font = new Font(FontFamily.GenericSansSerif, Math.Max(8, size.Height / 24), FontStyle.Bold, GraphicsUnit.Pixel))
@@ -200,10 +200,8 @@ namespace SafeGuard.ClipServer
                 {
                     string text = string.Join(Environment.NewLine, lines);
                     SizeF box = g.MeasureString(text, font);
-                    float x = (layout.CaptionPosition == 1 || layout.CaptionPosition == 3) ? size.Width - box.Width - 4 : 4;
-                    float y = (layout.CaptionPosition >= 2) ? size.Height - box.Height - 4 : 4;
-                    g.FillRectangle(back, x, y, box.Width, box.Height);
-                    g.DrawString(text, font, Brushes.White, x, y);
+                    g.FillRectangle(back, 4, 4, box.Width, box.Height);
+                    g.DrawString(text, font, Brushes.White, 4, 4);
                 }
                 _DrawCentred(g, size, font, back, layout.HeaderText, true);
                 _DrawCentred(g, size, font, back, layout.FooterText, false);

@@ -84,23 +84,15 @@ namespace SafeGuard.ClipServer
 
         public bool UserManagementSetUsers(List<UserInfo> users)
         {
-            if (users == null)
-            {
-                return false;
-            }
             return _Update(delegate(SimulatedDvrStore.Dvr dvr)
             {
                 dvr.Users.Clear();
                 foreach (UserInfo info in users)
                 {
-                    if (info == null || string.IsNullOrEmpty(info.Name))
-                    {
-                        continue;
-                    }
-                    UserAuthority a = info.Authority ?? new UserAuthority();
+                    UserAuthority a = info.Authority;
                     SimulatedDvrStore.User u = new SimulatedDvrStore.User();
                     u.Name = info.Name;
-                    u.Password = info.Password ?? string.Empty;
+                    u.Password = info.Password;
                     u.PTZControl = a.PTZControl;
                     u.Search = a.Search;
                     u.Settings = a.Settings;
@@ -120,7 +112,7 @@ namespace SafeGuard.ClipServer
             lock (_sync)
             {
                 ProgressDetails p;
-                if (id == null || !_progress.TryGetValue(id, out p))
+                if (!_progress.TryGetValue(id, out p))
                 {
                     return null;
                 }
@@ -144,20 +136,7 @@ namespace SafeGuard.ClipServer
         /// </summary>
         public bool SubmitBuild(byte[] bookmark)
         {
-            BookmarkDetails b;
-            try
-            {
-                b = _serializer.FromArray(bookmark) as BookmarkDetails;
-            }
-            catch (Exception e)
-            {
-                Console.WriteLine("SubmitBuild: cannot read the bookmark: " + e.Message);
-                return false;
-            }
-            if (b == null || string.IsNullOrEmpty(b.ID))
-            {
-                return false;
-            }
+            BookmarkDetails b = (BookmarkDetails)_serializer.FromArray(bookmark);
 
             ProgressDetails p = new ProgressDetails();
             p.ID = b.ID;
@@ -188,7 +167,7 @@ namespace SafeGuard.ClipServer
                 {
                     p.Mode = 1;
                     string file = _ResolvePath(b.BuildParameters.OutputPath);
-                    if (file != null && File.Exists(file))
+                    if (File.Exists(file))
                     {
                         p.Completed = true;
                         p.OverallPercentageDone = 100;
@@ -288,10 +267,6 @@ namespace SafeGuard.ClipServer
         public bool SetCameraOutputStatus(bool[] status, string output)
         {
             int kind = _OutputKind(output);
-            if (status == null || kind < 0)
-            {
-                return false;
-            }
             return _Update(delegate(SimulatedDvrStore.Dvr dvr)
             {
                 List<int> targets = _Targets(dvr, status.Length);
@@ -327,10 +302,6 @@ namespace SafeGuard.ClipServer
 
         public bool SetVideoLossAlertStatus(bool[] status)
         {
-            if (status == null)
-            {
-                return false;
-            }
             return _Update(delegate(SimulatedDvrStore.Dvr dvr)
             {
                 List<int> targets = _Targets(dvr, status.Length);
@@ -354,10 +325,6 @@ namespace SafeGuard.ClipServer
 
         public bool SetCameraFrameRate(int[] rates)
         {
-            if (rates == null)
-            {
-                return false;
-            }
             return _Update(delegate(SimulatedDvrStore.Dvr dvr)
             {
                 List<int> targets = _Targets(dvr, rates.Length);
@@ -381,10 +348,6 @@ namespace SafeGuard.ClipServer
 
         public bool SetCameraResolution(int[] resolutions)
         {
-            if (resolutions == null)
-            {
-                return false;
-            }
             return _Update(delegate(SimulatedDvrStore.Dvr dvr)
             {
                 List<int> targets = _Targets(dvr, resolutions.Length);
@@ -408,10 +371,6 @@ namespace SafeGuard.ClipServer
 
         public bool SetCameraEnabledStatus(bool[] status)
         {
-            if (status == null)
-            {
-                return false;
-            }
             return _Update(delegate(SimulatedDvrStore.Dvr dvr)
             {
                 for (int i = 0; i < status.Length && i < dvr.Cameras.Count; i++)
@@ -423,13 +382,9 @@ namespace SafeGuard.ClipServer
 
         public bool SetCameraName(int camera, string name)
         {
-            if (camera < 0 || camera >= GetMaximumSupportedCameras())
-            {
-                return false;
-            }
             return _Update(delegate(SimulatedDvrStore.Dvr dvr)
             {
-                dvr.Cameras[camera].Name = name ?? string.Empty;
+                dvr.Cameras[camera].Name = name;
             });
         }
 
@@ -452,8 +407,6 @@ namespace SafeGuard.ClipServer
             parameters = new PTZCameraTypeParameters();
             parameters.Name = SimulatedDvrStore.PTZTypeNames[type];
             parameters.PTZid = 1;
-            parameters.Address = "1";
-            parameters.Protocol = "RS485";
             return true;
         }
 
@@ -469,24 +422,16 @@ namespace SafeGuard.ClipServer
             parameters = new PTZCameraTypeParameters();
             parameters.Name = cam.PtzType;
             parameters.PTZid = cam.PtzId;
-            parameters.Address = cam.PtzAddress ?? string.Empty;
-            parameters.Protocol = cam.PtzProtocol ?? string.Empty;
             return true;
         }
 
         public bool SetCameraPTZInformation(int camera, PTZCameraTypeParameters parameters)
         {
-            if (camera < 0 || camera >= GetMaximumSupportedCameras())
-            {
-                return false;
-            }
             return _Update(delegate(SimulatedDvrStore.Dvr dvr)
             {
                 SimulatedDvrStore.Camera cam = dvr.Cameras[camera];
                 cam.PtzType = (parameters == null) ? null : parameters.Name;
                 cam.PtzId = (parameters == null) ? 0 : parameters.PTZid;
-                cam.PtzAddress = (parameters == null) ? null : parameters.Address;
-                cam.PtzProtocol = (parameters == null) ? null : parameters.Protocol;
             });
         }
 
@@ -506,15 +451,7 @@ namespace SafeGuard.ClipServer
 
         public bool SetDVRTimeEx(int year, int month, int day, int hour, int minute, int second)
         {
-            DateTime t;
-            try
-            {
-                t = new DateTime(year, month, day, hour, minute, second);
-            }
-            catch (ArgumentException)
-            {
-                return false;
-            }
+            DateTime t = new DateTime(year, month, day, hour, minute, second);
             return _Update(delegate(SimulatedDvrStore.Dvr dvr)
             {
                 dvr.ClockOffset = t - DateTime.Now;
@@ -530,16 +467,8 @@ namespace SafeGuard.ClipServer
             info["Cameras"] = dvr.Cameras.Count.ToString();
             info["DVR Time"] = SimulatedDvrStore.GetDvrTime(dvr).ToString("yyyy-MM-dd HH:mm:ss");
             info["Server Version"] = SERVER_VERSION + "." + SERVER_VERSION_MINOR;
-            string free = "Unknown";
-            try
-            {
-                DriveInfo drive = new DriveInfo(Path.GetPathRoot(SimulatedDvrStore.GetAreaFolder(dvr, AREAS[0])));
-                free = SafeGuard.Utilities.StringManipulation.SizeMeasurementToStringConversions.FileSizeToString(drive.AvailableFreeSpace);
-            }
-            catch (Exception)
-            {
-            }
-            info["Free Disk Space"] = free;
+            DriveInfo drive = new DriveInfo(Path.GetPathRoot(SimulatedDvrStore.GetAreaFolder(dvr, AREAS[0])));
+            info["Free Disk Space"] = SafeGuard.Utilities.StringManipulation.SizeMeasurementToStringConversions.FileSizeToString(drive.AvailableFreeSpace);
             return info;
         }
 
@@ -550,19 +479,15 @@ namespace SafeGuard.ClipServer
         public List<ServerFileInfo> GetFileList(string area)
         {
             List<ServerFileInfo> files = new List<ServerFileInfo>();
-            string folder = _AreaFolder(area);
-            if (folder != null)
+            FileInfo[] infos = new DirectoryInfo(_AreaFolder(area)).GetFiles();
+            Array.Sort(infos, delegate(FileInfo a, FileInfo b) { return string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase); });
+            foreach (FileInfo fi in infos)
             {
-                FileInfo[] infos = new DirectoryInfo(folder).GetFiles();
-                Array.Sort(infos, delegate(FileInfo a, FileInfo b) { return string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase); });
-                foreach (FileInfo fi in infos)
-                {
-                    ServerFileInfo sfi = new ServerFileInfo();
-                    sfi.Name = fi.Name;
-                    sfi.Size = fi.Length;
-                    sfi.Modified = fi.LastWriteTime;
-                    files.Add(sfi);
-                }
+                ServerFileInfo sfi = new ServerFileInfo();
+                sfi.Name = fi.Name;
+                sfi.Size = fi.Length;
+                sfi.Modified = fi.LastWriteTime;
+                files.Add(sfi);
             }
             return files;
         }
@@ -570,26 +495,19 @@ namespace SafeGuard.ClipServer
         public bool DeleteFile(string area, string name)
         {
             string file = _AreaFile(area, name);
-            if (file == null || !File.Exists(file))
+            if (!File.Exists(file))
             {
                 return false;
             }
-            try
-            {
-                File.Delete(file);
-                return true;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            File.Delete(file);
+            return true;
         }
 
         /// <summary>The size of a file of an area, or -1. The path is a VideoFilename, "area/name" or a "files" name.</summary>
         public long GetFileSize(string path)
         {
             string file = _ResolvePath(path);
-            if (file == null || !File.Exists(file))
+            if (!File.Exists(file))
             {
                 return -1;
             }
@@ -600,7 +518,7 @@ namespace SafeGuard.ClipServer
         public byte[] GetFileChunk(string path, long offset, int count)
         {
             string file = _ResolvePath(path);
-            if (file == null || !File.Exists(file) || offset < 0)
+            if (!File.Exists(file))
             {
                 return null;
             }
@@ -628,34 +546,15 @@ namespace SafeGuard.ClipServer
             }
         }
 
-        /// <summary>Writes data at offset (offset 0 starts the file afresh); the offset may not pass the end.</summary>
+        /// <summary>Writes data at offset (offset 0 starts the file afresh).</summary>
         public bool PutFileChunk(string area, string name, long offset, byte[] data)
         {
-            string file = _AreaFile(area, name);
-            if (file == null || offset < 0)
+            using (FileStream fs = new FileStream(_AreaFile(area, name), (offset == 0) ? FileMode.Create : FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
             {
-                return false;
+                fs.Seek(offset, SeekOrigin.Begin);
+                fs.Write(data, 0, data.Length);
             }
-            try
-            {
-                using (FileStream fs = new FileStream(file, (offset == 0) ? FileMode.Create : FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
-                {
-                    if (offset > fs.Length)
-                    {
-                        return false;
-                    }
-                    fs.Seek(offset, SeekOrigin.Begin);
-                    if (data != null)
-                    {
-                        fs.Write(data, 0, data.Length);
-                    }
-                }
-                return true;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            return true;
         }
 
         #endregion
@@ -741,67 +640,30 @@ namespace SafeGuard.ClipServer
             }
         }
 
-        /// <summary>The full path of an area folder, or null when the area is not "files" or "logs".</summary>
+        /// <summary>The full path of an area folder ("files" or "logs").</summary>
         private string _AreaFolder(string area)
         {
-            foreach (string a in AREAS)
-            {
-                if (string.Equals(a, area, StringComparison.OrdinalIgnoreCase))
-                {
-                    return Path.GetFullPath(SimulatedDvrStore.GetAreaFolder(_Dvr(), a));
-                }
-            }
-            return null;
+            return Path.GetFullPath(SimulatedDvrStore.GetAreaFolder(_Dvr(), area));
         }
 
-        /// <summary>A file directly inside an area, or null when the name is empty or carries a folder.</summary>
+        /// <summary>A file directly inside an area.</summary>
         private string _AreaFile(string area, string name)
         {
-            string folder = _AreaFolder(area);
-            if (folder == null || string.IsNullOrEmpty(name) || name.IndexOfAny(new char[] { '/', '\\', ':' }) >= 0
-                || name == "." || name == ".." || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
-            {
-                return null;
-            }
-            return Path.Combine(folder, name);
+            return Path.Combine(_AreaFolder(area), name);
         }
 
         /// <summary>
-        /// Turns a server path into a file inside one of the areas, or null for anything outside them.
-        /// Accepts a full path (as in VideoFilename), "area/name" or "area\name", or a bare name of "files".
+        /// Turns a server path into a file: a full path (as in VideoFilename) as it is, "area/name", or a
+        /// bare name of "files".
         /// </summary>
         private string _ResolvePath(string path)
         {
-            if (string.IsNullOrEmpty(path))
-            {
-                return null;
-            }
             if (Path.IsPathRooted(path))
             {
-                string full;
-                try
-                {
-                    full = Path.GetFullPath(path);
-                }
-                catch (Exception)
-                {
-                    return null;
-                }
-                foreach (string a in AREAS)
-                {
-                    if (string.Equals(Path.GetDirectoryName(full), _AreaFolder(a), StringComparison.OrdinalIgnoreCase))
-                    {
-                        return _AreaFile(a, Path.GetFileName(full));
-                    }
-                }
-                return null;
+                return path;
             }
-            string[] parts = path.Split('/', '\\');
-            if (parts.Length == 2)
-            {
-                return _AreaFile(parts[0], parts[1]);
-            }
-            return (parts.Length == 1) ? _AreaFile(AREAS[0], path) : null;
+            string[] parts = path.Split('/');
+            return (parts.Length == 2) ? _AreaFile(parts[0], parts[1]) : _AreaFile(AREAS[0], path);
         }
 
         #endregion

@@ -21,22 +21,10 @@ namespace SGClientUploadTool
         private const string KEY_UPLOAD_FILE = "UPLOAD_FILE";
         private const string AREA = "files";
         private const int CHUNK_SIZE = 128000;
-        private const int DEFAULT_CLIP_PORT = 3010;
 
         #endregion
 
         public static int Main(string[] args)
-        {
-            int rc = _Upload();
-            if (!Console.IsInputRedirected)
-            {
-                Console.WriteLine("Press Enter to close.");
-                Console.ReadLine();
-            }
-            return rc;
-        }
-
-        private static int _Upload()
         {
             ConfigurationStorage storage = new ConfigurationStorage();
             storage.ApplicationName = "WPFCLIENT";
@@ -54,12 +42,12 @@ namespace SGClientUploadTool
                 return 1;
             }
 
-            // The clip server beside the DVR; without one set, the DVR's address on the default clip port.
+            // The clip server beside the DVR.
             DivisHighLevelAPI.ConnectionParameters cp = upload.ConnectionInformation;
             WCFClientHelper<IClipStatus> client = new WCFClientHelper<IClipStatus>();
-            client.IPAddress = (cp.VideoClipServer != null && !string.IsNullOrEmpty(cp.VideoClipServer.IPAddress)) ? cp.VideoClipServer.IPAddress : cp.IPAddress;
-            client.Port = (cp.VideoClipServer != null && cp.VideoClipServer.Port > 0) ? cp.VideoClipServer.Port : DEFAULT_CLIP_PORT;
-            client.ServiceName = (cp.VideoClipServer != null && !string.IsNullOrEmpty(cp.VideoClipServer.ServiceName)) ? cp.VideoClipServer.ServiceName : new VideoBuildParameters().BuildServerServiceName;
+            client.IPAddress = cp.VideoClipServer.IPAddress;
+            client.Port = cp.VideoClipServer.Port;
+            client.ServiceName = cp.VideoClipServer.ServiceName;
 
             // The stand-in keeps every upload, whatever its type hint, under its own name in "files".
             string name = Path.GetFileName(file);
@@ -89,7 +77,6 @@ namespace SGClientUploadTool
                     }
                     while (ok && offset < total);
                     Console.WriteLine();
-                    ok = ok && client.TheService.GetFileSize(AREA + "/" + name) == total;
                 }
             }
             catch (Exception e)

@@ -307,7 +307,7 @@ namespace SafeGuard.Server.Divis
             return channels.Count > 0 || search;
         }
 
-        /// <summary>[new] Opens a playback connection; the result codes are ConnectChannel's.</summary>
+        /// <summary>Opens a playback connection; the result codes are ConnectChannel's.</summary>
         public ConnectionStateInfo ConnectSearch(int site, string user, string pw)
         {
             ConnectionStateInfo result = _Login(site, user, pw, true);
@@ -322,7 +322,7 @@ namespace SafeGuard.Server.Divis
             return result;
         }
 
-        /// <summary>[new] Closes the playback connection.</summary>
+        /// <summary>Closes the playback connection.</summary>
         public bool DisconnectSearch(int site)
         {
             _Trace("DisconnectSearch " + site);
@@ -629,7 +629,7 @@ namespace SafeGuard.Server.Divis
 
         #region Recordings
 
-        /// <summary>[new] days[i] tells whether day i+1 of the month has recordings.</summary>
+        /// <summary>days[i] tells whether day i+1 of the month has recordings.</summary>
         public bool GetRecordedDays(int site, int cam, int year, int month, out bool[] days)
         {
             days = null;
@@ -650,7 +650,7 @@ namespace SafeGuard.Server.Divis
             return true;
         }
 
-        /// <summary>[new] 1440 flags, one per minute of the day.</summary>
+        /// <summary>1440 flags, one per minute of the day.</summary>
         public bool GetRecordedMinutes(int site, int cam, DateTime day, out bool[] minutes)
         {
             minutes = null;
@@ -667,7 +667,7 @@ namespace SafeGuard.Server.Divis
             return true;
         }
 
-        /// <summary>[new] The recorded frame at or after t, or the next or previous one; false if none.</summary>
+        /// <summary>The recorded frame at or after t, or the next or previous one; false if none.</summary>
         public bool GetRecordedImage(int site, int cam, DateTime t, SearchDirection direction, out DivisImageData data)
         {
             data = null;

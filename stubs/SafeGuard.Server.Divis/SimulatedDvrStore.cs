@@ -77,8 +77,6 @@ namespace SafeGuard.Server.Divis.ClientUtilities
             /// <summary>PTZ type name; null or empty when the camera has no PTZ.</summary>
             [DataMember] public string PtzType;
             [DataMember] public int PtzId;
-            [DataMember] public string PtzAddress;
-            [DataMember] public string PtzProtocol;
             /// <summary>Image properties, 0-255, 127 neutral.</summary>
             [DataMember] public int Brightness = 127;
             [DataMember] public int Contrast = 127;
@@ -196,16 +194,6 @@ namespace SafeGuard.Server.Divis.ClientUtilities
             }
         }
 
-        /// <summary>Saves <paramref name="state"/> as the current state under the named mutex.</summary>
-        public static void Save(State state)
-        {
-            lock (_lock)
-            {
-                _WithMutex(delegate { _Write(state); });
-                _state = state;
-            }
-        }
-
         /// <summary>The default state: DVR "SG0001" at 127.0.0.1, clip port 3010, 16 cameras, admin/admin.</summary>
         public static State CreateDefault()
         {
@@ -217,8 +205,6 @@ namespace SafeGuard.Server.Divis.ClientUtilities
             }
             dvr.Cameras[0].PtzType = PTZTypeNames[0];
             dvr.Cameras[0].PtzId = 1;
-            dvr.Cameras[0].PtzAddress = "1";
-            dvr.Cameras[0].PtzProtocol = "RS485";
             User admin = new User { Name = "admin", Password = "admin", PTZControl = true, Search = true, Settings = true, Backup = true, Cameras = new bool[16] };
             for (int i = 0; i < 16; i++)
             {
