@@ -275,6 +275,10 @@ namespace SafeGuard.FFMPEG
                         // Unlike BeginBuild, this starts the encoder on the calling thread. A true
                         // result means the process is running and ready for StreamBuildImagesAdd.
                         result = _BeginStreamBuild();
+                        if (!result)
+                        {
+                            _this_instance_busy = false;
+                        }
                     }
                     else
                     {
