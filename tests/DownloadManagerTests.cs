@@ -113,6 +113,42 @@ namespace SafeGuard.Tests
         }
 
         [Fact]
+        public void StatusTick_EntryDeletedDuringTick_IsReportedAndPollingGoesOn()
+        {
+            DownloadClientBookmarkManager m = new DownloadClientBookmarkManager();
+            BookmarkDetails first = _Bookmark();
+            BookmarkDetails second = _Bookmark();
+            m.AddToAlreadySubmitted(first);
+            m.AddToAlreadySubmitted(second);
+            string deleted = null;
+            string kept = null;
+            ManualResetEvent deletedReported = new ManualResetEvent(false);
+            ManualResetEvent keptReportedAgain = new ManualResetEvent(false);
+            m.ProgressStatus += (s, e) =>
+            {
+                if (deleted == null)
+                {
+                    // The UI deletes the other row while the tick is still reporting.
+                    kept = e.Progress.ID;
+                    deleted = kept == first.ID ? second.ID : first.ID;
+                    m.RemoveProgressFromLocalList(deleted);
+                }
+                else if (e.Progress.ID == deleted)
+                {
+                    Assert.Equal("Connection Lost.", e.Progress.StatusMessage);
+                    deletedReported.Set();
+                }
+                else if (deletedReported.WaitOne(0) && e.Progress.ID == kept)
+                {
+                    keptReportedAgain.Set();
+                }
+            };
+
+            Assert.True(deletedReported.WaitOne(30000));
+            Assert.True(keptReportedAgain.WaitOne(30000));
+        }
+
+        [Fact]
         public void Submit_ToClipServer_IsBuiltAndReportedComplete()
         {
             Environment.SetEnvironmentVariable("SAFEGUARD_STANDIN_STATE", Path.Combine(Path.GetTempPath(), "sgstate_" + Guid.NewGuid().ToString("N"), "dvr-state.xml"));

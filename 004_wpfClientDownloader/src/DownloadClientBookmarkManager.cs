@@ -485,7 +485,8 @@ namespace wpfClientDownloader
                         {
                             p.StatusMessage = "Connection Lost.";
 
-                            ProgressDetails saved = this.GetProgressFromLocalList(p.ID);
+                            // An entry the UI removed after the copy above is taken from the copy.
+                            ProgressDetails saved = this.GetProgressFromLocalList(p.ID) ?? tmp_ids[i];
                             if (string.IsNullOrEmpty(saved.StatusMessage))
                             {
                                 saved.StatusMessage = p.StatusMessage;

@@ -259,7 +259,7 @@ namespace wpfClientDownloader
             h.Port = server_info.Port;
             h.ServiceName = server_info.ServiceName;
 
-            double version = 0;
+            Version version = new Version(0, 0);
             if (h.IsConnected())
             {                
                 try
@@ -267,16 +267,16 @@ namespace wpfClientDownloader
                     int major_version = h.TheService.GetServerVersion();
                     int minor_version = h.TheService.GetServerVersionMinor();
 
-                    version = double.Parse(major_version.ToString() + "." + minor_version.ToString());
+                    version = new Version(major_version, minor_version);
                 }
                 catch (Exception)
                 {
-                    version = 0;
+                    version = new Version(0, 0);
                 }
                 h.Close();
             }
 
-            return version >= MIN_SERVER_VER_BUFFER_OFFSET_SUPPORT;
+            return version >= new Version(MIN_SERVER_VER_BUFFER_OFFSET_SUPPORT.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         private bool DeleteFile(string filename)
