@@ -298,7 +298,7 @@ namespace SafeGuard.WPFClient
                         status_message = "Retreiving frame rate...";
                         async_cb.BeginInvoke(status_message, null, null);
                         framerate_data = Client.TheService.GetCameraFrameRate();
-                        for (int n = 0; n < data.Length; n++)
+                        for (int n = 0; n < framerate_data.Length; n++)
                         {
                             cdi = psi.CameraItem[n];
                             // 0 and 99 are later shown as Automatic and Maximum by
@@ -314,7 +314,7 @@ namespace SafeGuard.WPFClient
                         status_message = "Retreiving resolution...";
                         async_cb.BeginInvoke(status_message, null, null);
                         resolution_data = Client.TheService.GetCameraResolution();
-                        for (int n = 0; n < data.Length; n++)
+                        for (int n = 0; n < resolution_data.Length; n++)
                         {
                             cdi = psi.CameraItem[n];
                             // 1 is shown as High, and any other value as Low.

@@ -127,6 +127,7 @@ namespace SafeGuard.WPFClient
 			catch ( Exception )
 			{
 				message = "Remote PTZ Configuration Error";
+				client.Close();
 			}
 
 			if ( !rc )
@@ -272,6 +273,7 @@ namespace SafeGuard.WPFClient
 			catch ( Exception )
 			{
 				message = "Remote PTZ configuration error";
+				client.Close();
 			}
 
 			if ( !rc )
@@ -414,7 +416,10 @@ namespace SafeGuard.WPFClient
 					}
 				}
 				catch ( Exception )
-				{ }
+				{
+					dvr_main_restart = false;
+					message = "Remote camera rename error";
+				}
 
 				client.Close();
 			}

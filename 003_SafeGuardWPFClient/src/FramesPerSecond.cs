@@ -48,7 +48,7 @@ namespace SafeGuard.WPFClient
 
             _f.Add(Guid.NewGuid().ToString(),1);
 
-            lock (_f.SyncRoot)
+            lock (_sync)
             {
                 _cameras[camera] = 0;
             }

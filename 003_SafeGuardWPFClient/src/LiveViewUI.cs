@@ -1157,11 +1157,11 @@ namespace SafeGuard.WPFClient
                         for (int ch = 0; ch < s.MaximumCameras; ch++)
                         {
                             csi = s.Divis.ConnectChannel(s.LoginParameters.SiteIndex, ch, s.LoginParameters.ConnectionInfo.Username, s.LoginParameters.ConnectionInfo.Password);
-                            if (csi != DivisHighLevelAPI.ConnectionStateInfo.PRIVILEGE_ERROR_LOGIN_NOT_ALLOWED)
+                            if (csi != DivisHighLevelAPI.ConnectionStateInfo.CONNECTION_LIVE)
                                 break;
                         }
 
-                        if (csi == DivisHighLevelAPI.ConnectionStateInfo.PRIVILEGE_ERROR_LOGIN_NOT_ALLOWED)
+                        if (csi == DivisHighLevelAPI.ConnectionStateInfo.CONNECTION_LIVE)
                         {
                             rv = true;
                             msg = "Connection Successful";
@@ -1438,6 +1438,7 @@ namespace SafeGuard.WPFClient
                 bitmap.RotateFlip(System.Drawing.RotateFlipType.Rotate180FlipX);
             }
             BitmapSource Source = BitmapSourceFromBitmap(bitmap);
+            bitmap.Dispose();
 
             return Source;
         }
@@ -1909,6 +1910,7 @@ namespace SafeGuard.WPFClient
                         if (a.SetDVRTime(MainWindow, _login_param, tcf.NewDate))
                         {
                             _DoLiveReconnect(_login_param, false);
+                            done = true;
                         }
                     }
                     else

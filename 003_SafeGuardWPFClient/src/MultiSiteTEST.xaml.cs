@@ -23,6 +23,8 @@ namespace SafeGuard.WPFClient
 
         public MultiSiteTEST()
         {
+            InitializeComponent();
+            this.Loaded += new RoutedEventHandler(MultiSiteTEST_Loaded);
         }
 
 

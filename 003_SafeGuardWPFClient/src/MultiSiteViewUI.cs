@@ -470,7 +470,7 @@ namespace SafeGuard.WPFClient
                     wsi.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                     BookmarkDetails bm = new BookmarkDetails();
                     bm.Snapshot = this._glayout.GetImageByCameraNumber(camera_number);
-                    bm.CameraName = this.GetCameraNames(sitekey)[camera_number];
+                    bm.CameraName = this.GetCameraNames(sitekey)[this._camera_locations[sitekey][camera_number]];
                     bm.CameraNumber = camera_number;
                     bm.EndDate = DateTime.Now;
                     bm.StartDate = DateTime.Now;
@@ -487,7 +487,7 @@ namespace SafeGuard.WPFClient
                     lz.DisplaySource = this._glayout.HookSource(camera_number);
                     BookmarkDetails bm = new BookmarkDetails();
                     bm.Snapshot = this._glayout.GetImageByCameraNumber(camera_number);
-                    bm.CameraName = this.GetCameraNames(sitekey)[camera_number];
+                    bm.CameraName = this.GetCameraNames(sitekey)[this._camera_locations[sitekey][camera_number]];
                     bm.CameraNumber = camera_number;
                     bm.EndDate = DateTime.Now;
                     bm.StartDate = DateTime.Now;
@@ -1334,6 +1334,7 @@ namespace SafeGuard.WPFClient
                 bitmap.RotateFlip(System.Drawing.RotateFlipType.Rotate180FlipX);
             }
             BitmapSource bitmap_result = this.BitmapSourceFromBitmap(bitmap);
+            bitmap.Dispose();
             return bitmap_result;
         }
         [DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
@@ -1767,6 +1768,7 @@ namespace SafeGuard.WPFClient
                         if (time_adj.SetDVRTime(this.MainWindow, this._login_param[sitekey], var_tcf.NewDate))
                         {
                             this._DoLiveReconnect(this._login_param, false);
+                            retry = false;
                         }
                     }
                     else
@@ -1886,7 +1888,7 @@ namespace SafeGuard.WPFClient
                 List<Int32> local_to_divis = new List<Int32>(); ;
                 for (Int32 camera = 0; camera < num_cam; camera++)
                 {
-                    if (!local_to_divis.Contains(this._camera_locations[sitekey][camera]))
+                    if (this._camera_locations[sitekey].ContainsKey(camera) && !local_to_divis.Contains(this._camera_locations[sitekey][camera]))
                     {
                         local_to_divis.Add(this._camera_locations[sitekey][camera]);
                         CameraDataItem item = new CameraDataItem();
@@ -2150,7 +2152,10 @@ namespace SafeGuard.WPFClient
         private void _ConfigureCaptioning()
         {
             SafeGuard.Utilities.XML.Binary.Serialize ser = new SafeGuard.Utilities.XML.Binary.Serialize();
-            this._captioning_bookmark[0].Snapshot = this.GetArchivedSnapshot(0);
+            if (this._camera_caption_info.ContainsKey(0))
+            {
+                this._captioning_bookmark[0].Snapshot = this.GetArchivedSnapshot(0);
+            }
             Byte[] camera_setup_stamp = ser.ToArray(this._captioning_bookmark[0]);
             WindowStillImage ws = new WindowStillImage();
             ws.Owner = this.MainWindow;

@@ -18,6 +18,8 @@ namespace SafeGuard.WPFClient
     {
         public UILoginParameters LoginParameters { get; set; }
 
+        private static bool _select_all_registered = false;
+
         public WindowLogin()
         {
             InitializeComponent();
@@ -25,9 +27,13 @@ namespace SafeGuard.WPFClient
             _HideError();
             LoginParameters = new UILoginParameters();
             // The instances are not kept because RegisterClassHandler hooks every TextBox and
-            // PasswordBox in the application, for the rest of its lifetime.
-            RegisterSelectAllHandler register_select_all_1 = new RegisterSelectAllHandler(typeof(TextBox));
-            RegisterSelectAllHandler register_select_all_2 = new RegisterSelectAllHandler(typeof(PasswordBox));
+            // PasswordBox in the application, for the rest of its lifetime; so it is done once.
+            if (!_select_all_registered)
+            {
+                RegisterSelectAllHandler register_select_all_1 = new RegisterSelectAllHandler(typeof(TextBox));
+                RegisterSelectAllHandler register_select_all_2 = new RegisterSelectAllHandler(typeof(PasswordBox));
+                _select_all_registered = true;
+            }
             buttonExit.Click += new RoutedEventHandler(buttonExit_Click);
             buttonLogin.Click += new RoutedEventHandler(buttonLogin_Click);
             this.Loaded += new RoutedEventHandler(WindowLogin_Loaded);
@@ -98,7 +104,9 @@ namespace SafeGuard.WPFClient
         {
             bool retval = false;
             IPAddress address;
-            if (IPAddress.TryParse(ipaddress, out address))
+            // A bare number also parses (as 0.0.x.y), so an IPv4 address needs all four parts;
+            // an all-digit serial number stays a serial number.
+            if (IPAddress.TryParse(ipaddress, out address) && (address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || ipaddress.Split('.').Length == 4))
             {
                 retval = true;
             }

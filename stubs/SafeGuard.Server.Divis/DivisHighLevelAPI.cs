@@ -105,11 +105,10 @@ namespace SafeGuard.Server.Divis
             public DateTime Timestamp;
         }
 
-        /// <summary>Connection and frame states; each value has the two spellings the callers use.
+        /// <summary>Connection and frame states, under the spellings the callers use.
         /// Raw 999 (no DVR listening) and 1000 (unset) are not members.</summary>
         public enum ConnectionStateInfo : int
         {
-            PRIVILEGE_ERROR_LOGIN_NOT_ALLOWED = 0,
             CONNECTION_LIVE = 0,
             CONNECTED = 1,
             CONNECTION_SETUP = 1,

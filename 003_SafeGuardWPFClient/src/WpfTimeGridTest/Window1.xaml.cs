@@ -1702,13 +1702,13 @@ namespace WpfTimeGridTest
                         SafeGuard.WPF.UI.ClipOutput.SubstitutionHandler subst_handler = new SafeGuard.WPF.UI.ClipOutput.SubstitutionHandler();
                         if (backup_bookmark != null)
                         {
-                            // Filename substitution uses whichever bookmark the button is now
-                            // bound to, so the copy and the original get the same name.
-                            backup_bookmark.BuildParameters.OutputFilename = SafeGuard.Utilities.File.FileTools.RemoveInvalidFileNameChars(subst_handler.DoSubstitutions((List<string[]>)o, (BookmarkDetails)((Button)sender).DataContext));
+                            // Each bookmark's name is substituted from its own fields, so a copy
+                            // does not take the running original's output file.
+                            backup_bookmark.BuildParameters.OutputFilename = SafeGuard.Utilities.File.FileTools.RemoveInvalidFileNameChars(subst_handler.DoSubstitutions((List<string[]>)o, backup_bookmark));
                         }
                         if (dets != null)
                         {
-                            dets.BuildParameters.OutputFilename = SafeGuard.Utilities.File.FileTools.RemoveInvalidFileNameChars(subst_handler.DoSubstitutions((List<string[]>)o, (BookmarkDetails)((Button)sender).DataContext));
+                            dets.BuildParameters.OutputFilename = SafeGuard.Utilities.File.FileTools.RemoveInvalidFileNameChars(subst_handler.DoSubstitutions((List<string[]>)o, dets));
                         }
                     }
                 }

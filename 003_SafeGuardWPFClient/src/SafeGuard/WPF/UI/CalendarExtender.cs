@@ -128,8 +128,7 @@ namespace SafeGuard.WPF.UI
                 _calendar.DisplayDateEnd = end;
                 _calendar.DisplayDateStart = start;
                 _current_month = _calendar.DisplayDate.Month;
-                // Re-highlights the stored data dates. Those belong to the old month and are added
-                // only if the display month still equals _current_month, which was just set above.
+                // Re-highlights the stored data dates, only if they belong to the month now shown.
                 _UpdateDates();
                 if (MonthChanged != null)
                     MonthChanged(this, new DateSelectionChangedEventArgs() { Date = _calendar.DisplayDate });
@@ -202,9 +201,9 @@ namespace SafeGuard.WPF.UI
         private void _UpdateDates()
         {
             _calendar.SelectedDates.Clear();
-            // Highlights only when the display month matches the tracked month, so day numbers
-            // from one month are not shown in another.
-            if (_calendar.DisplayDate.Month == _current_month)
+            // Highlights only when the stored dates' month matches the displayed month, so day
+            // numbers from one month are not shown in another.
+            if (_dates_with_data.Count > 0 && _dates_with_data[0].Month == _current_month)
             {//This is only really important, when you display a month that has a day you dont want.  February would have 30 days highlighted weird
                 for (int i = 0; i < _dates_with_data.Count; i++)
                 {
@@ -230,7 +229,7 @@ namespace SafeGuard.WPF.UI
             {
                 DateTime date = new DateTime(year, month, days[d]);
                 _dates_with_data.Add(date);
-                if (_calendar.DisplayDate.Month == _current_month)
+                if (month == _current_month)
                 {//This is only really important, when you display a month that has a day you dont want.  February would have 30 days highlighted weird
                     _calendar.SelectedDates.Add(date);
                 }
