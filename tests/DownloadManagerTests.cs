@@ -122,6 +122,7 @@ namespace SafeGuard.Tests
             m.AddToAlreadySubmitted(second);
             string deleted = null;
             string kept = null;
+            string deletedStatus = null;
             ManualResetEvent deletedReported = new ManualResetEvent(false);
             ManualResetEvent keptReportedAgain = new ManualResetEvent(false);
             m.ProgressStatus += (s, e) =>
@@ -135,7 +136,7 @@ namespace SafeGuard.Tests
                 }
                 else if (e.Progress.ID == deleted)
                 {
-                    Assert.Equal("Connection Lost.", e.Progress.StatusMessage);
+                    deletedStatus = e.Progress.StatusMessage;
                     deletedReported.Set();
                 }
                 else if (deletedReported.WaitOne(0) && e.Progress.ID == kept)
@@ -145,6 +146,7 @@ namespace SafeGuard.Tests
             };
 
             Assert.True(deletedReported.WaitOne(30000));
+            Assert.Equal("Connection Lost.", deletedStatus);
             Assert.True(keptReportedAgain.WaitOne(30000));
         }
 
