@@ -10,7 +10,7 @@ using Xunit;
 namespace SafeGuard.Tests
 {
     /// <summary>
-    /// The client's settings store, frame counter and video-loss watch (003), which touch no WPF type.
+    /// The client's settings store, frame counter and video-loss watch (SafeGuard.WPFClient), which touch no WPF type.
     /// </summary>
     public class ClientTests
     {
