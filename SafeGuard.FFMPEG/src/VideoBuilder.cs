@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Threading;
 using System.IO;
 using System.Diagnostics;
-using SafeGuard.FFMPEG;
 
 namespace SafeGuard.FFMPEG
 {
@@ -547,7 +546,7 @@ namespace SafeGuard.FFMPEG
                                 // The percentage is the encoder's frame number over the count of
                                 // .jpg files in the folder. For example, frame 45 of 200 files
                                 // gives (45 / 200) * 100 = 22.5, which truncates to 22.
-                                lastvalue = ((int)(((double)framenumber / (double)max) * 100));
+                                lastvalue = ((int)(((double)framenumber / max) * 100));
                                 foundevent = true;
                                 if (BuildProgress != null)
                                 {
@@ -689,7 +688,7 @@ namespace SafeGuard.FFMPEG
             /// BeginStreamBuild creates them, StreamBuildImagesAdd writes to them and
             /// StreamBuildComplete closes them.
             /// </summary>
-            Process _nprocess01 = null;
+            Process _ffmpeg_process = null;
             BinaryWriter _bw = null;
 
 
@@ -707,14 +706,14 @@ namespace SafeGuard.FFMPEG
                     {
                         this._auto_reset_error = new AutoResetEvent(false);  
 
-                        _nprocess01 = new Process();
-                        _nprocess01.StartInfo.FileName = _ffmpeg_exe_path;
+                        _ffmpeg_process = new Process();
+                        _ffmpeg_process.StartInfo.FileName = _ffmpeg_exe_path;
 
                         if (this.Codec == VideoBuilderCodec.H264)
                         {
                             // For H.264, qmin and qmax are never passed. Only the optional bitrate
                             // and size options affect quality.
-                            _nprocess01.StartInfo.Arguments = " -r " + this.FrameRate.ToString()
+                            _ffmpeg_process.StartInfo.Arguments = " -r " + this.FrameRate.ToString()
                                 + " -f image2pipe -vcodec mjpeg -i pipe: -an -vcodec libx264"
                                 + (this.BitRate > 0 ? " -b " + this.BitRate.ToString() : string.Empty)
                                 + (this.OutputSize.Width > 0 ? " -s " + this.OutputSize.Width.ToString() + "x" + this.OutputSize.Height.ToString() : string.Empty)
@@ -740,7 +739,7 @@ namespace SafeGuard.FFMPEG
 
                             // Input is a stream of concatenated JPEG images on standard input ("-f
                             // image2pipe -vcodec mjpeg -i pipe:"). Audio is disabled with -an.
-                            _nprocess01.StartInfo.Arguments = " -r " + this.FrameRate.ToString()
+                            _ffmpeg_process.StartInfo.Arguments = " -r " + this.FrameRate.ToString()
                                 + " -f image2pipe -vcodec mjpeg"
                                 + " -i pipe: -an -vcodec mpeg4"
                                 + (this.BitRate > 0 ? " -b " + this.BitRate.ToString() : string.Empty)
@@ -752,21 +751,21 @@ namespace SafeGuard.FFMPEG
                         }
 
                         // This keeps the exact arguments so the caller can inspect what was run.
-                        this.FFMPEGCommandLine = _nprocess01.StartInfo.Arguments;
+                        this.FFMPEGCommandLine = _ffmpeg_process.StartInfo.Arguments;
 
-                        _nprocess01.EnableRaisingEvents = false;
-                        _nprocess01.StartInfo.UseShellExecute = false;
-                        _nprocess01.StartInfo.CreateNoWindow = true;
-                        _nprocess01.StartInfo.RedirectStandardInput = true;
-                        _nprocess01.StartInfo.RedirectStandardError = true;
+                        _ffmpeg_process.EnableRaisingEvents = false;
+                        _ffmpeg_process.StartInfo.UseShellExecute = false;
+                        _ffmpeg_process.StartInfo.CreateNoWindow = true;
+                        _ffmpeg_process.StartInfo.RedirectStandardInput = true;
+                        _ffmpeg_process.StartInfo.RedirectStandardError = true;
 
-                        result = _nprocess01.Start();
+                        result = _ffmpeg_process.Start();
 
 
                         if (result)
                         {
-                            StreamReader sr = _nprocess01.StandardError;
-                            this._bw = new BinaryWriter(this._nprocess01.StandardInput.BaseStream);
+                            StreamReader sr = _ffmpeg_process.StandardError;
+                            this._bw = new BinaryWriter(this._ffmpeg_process.StandardInput.BaseStream);
 
                             // Standard error is drained on a pool thread. This keeps the encoder
                             // from blocking on a full pipe while frames are being written, and it
@@ -831,13 +830,13 @@ namespace SafeGuard.FFMPEG
                 //Close the output stream
                 this._bw.Close();
 
-                this._nprocess01.Close();
+                this._ffmpeg_process.Close();
 
                 // The wait for the log reader is capped at 10 seconds (10000 ms). The returned
                 // value comes from the reader's verdict whether or not the wait timed out, so a
                 // late reader leaves the previous verdict in place.
-                bool result = _auto_reset_error.WaitOne(10000);
-                result = this._auto_reset_data_result;
+                _auto_reset_error.WaitOne(10000);
+                bool result = this._auto_reset_data_result;
 
             
                 message = this._auto_reset_data_string;
@@ -911,7 +910,6 @@ namespace SafeGuard.FFMPEG
                 // This counts every .jpg in the folder regardless of FrameFilePrefix. The count is
                 // the denominator for progress. An unreadable path yields 0, which the build
                 // reports as "no frames found".
-                int result = 0;
                 string[] files = new string[0];
                 try
                 {
@@ -920,8 +918,7 @@ namespace SafeGuard.FFMPEG
                 catch (Exception) { }
 
 
-                result = files.Length;
-                return result;
+                return files.Length;
 
             }
 
