@@ -322,7 +322,7 @@ namespace wpfClientDownloader
             // Disarms the timer for the whole tick so a slow send or status poll cannot overlap
             // the next tick; every path below must reach the re-arm at the end, otherwise polling
             // stops for good.
-            _t.Change(-1, -1);
+            _t.Change(Timeout.Infinite, Timeout.Infinite);
 
             #region Send Bookmarks
 
@@ -412,17 +412,17 @@ namespace wpfClientDownloader
             {
                 // Copies the progress values under the lock so the remote calls below run without
                 // holding _sync_progress.
-                ProgressDetails[] tmp_ids = new ProgressDetails[0];
+                ProgressDetails[] tmp_progress = new ProgressDetails[0];
                 lock (this._sync_progress)
                 {
-                    tmp_ids = new ProgressDetails[this._progress.Count];
-                    this._progress.Values.CopyTo(tmp_ids, 0);
+                    tmp_progress = new ProgressDetails[this._progress.Count];
+                    this._progress.Values.CopyTo(tmp_progress, 0);
                 }
 
-                for (int i = 0; i < tmp_ids.Length; i++)
+                for (int i = 0; i < tmp_progress.Length; i++)
                 {
-                    string this_id = tmp_ids[i].ID;
-                    ProgressDetails result = this.GetRemoteProgress(tmp_ids[i].ID);
+                    string this_id = tmp_progress[i].ID;
+                    ProgressDetails result = this.GetRemoteProgress(tmp_progress[i].ID);
                     // A null result means the bookmark is not in the submitted list, the server
                     // could not be reached, or GetStatus threw.
                     if (result != null)
@@ -477,16 +477,16 @@ namespace wpfClientDownloader
                         {
                             p.StatusMessage = "Sent, Waiting...";
                         }
-                        else if (!string.IsNullOrEmpty(tmp_ids[i].StatusMessage) && tmp_ids[i].StatusMessage.Contains(TEXT_WAITINGTOSEND))
+                        else if (!string.IsNullOrEmpty(tmp_progress[i].StatusMessage) && tmp_progress[i].StatusMessage.Contains(TEXT_WAITINGTOSEND))
                             {
-                            p.StatusMessage = tmp_ids[i].StatusMessage;
+                            p.StatusMessage = tmp_progress[i].StatusMessage;
                         }
                             else
                         {
                             p.StatusMessage = "Connection Lost.";
 
                             // An entry the UI removed after the copy above is taken from the copy.
-                            ProgressDetails saved = this.GetProgressFromLocalList(p.ID) ?? tmp_ids[i];
+                            ProgressDetails saved = this.GetProgressFromLocalList(p.ID) ?? tmp_progress[i];
                             if (string.IsNullOrEmpty(saved.StatusMessage))
                             {
                                 saved.StatusMessage = p.StatusMessage;

@@ -701,7 +701,7 @@ namespace wpfClientDownloader
         {
             BookmarkDetails bd = new BookmarkDetails();
             GraphicsHelper h = new GraphicsHelper();
-            bd.Snapshot = (System.Windows.Media.ImageSource)h.CreateImageSource(new Size(320, 240), Brushes.IndianRed);
+            bd.Snapshot = h.CreateImageSource(new Size(320, 240), Brushes.IndianRed);
             bd.CameraName = "Front Door";
             bd.CameraNumber = 1;
             bd.StartDate = System.DateTime.Now;
