@@ -541,7 +541,7 @@ namespace SafeGuard.WPFClient
                 wsi.WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
                 BookmarkDetails bd = new BookmarkDetails();
-                bd.Snapshot = (ImageSource)_glayout.GetImageByCameraNumber(channel);
+                bd.Snapshot = _glayout.GetImageByCameraNumber(channel);
                 bd.CameraName = GetCameraNames()[channel];
                 bd.CameraNumber = channel;
                 bd.EndDate = DateTime.Now;
@@ -566,7 +566,7 @@ namespace SafeGuard.WPFClient
                 wsi.DisplaySource = _glayout.HookSource(channel);
 
                 BookmarkDetails bd = new BookmarkDetails();
-                bd.Snapshot = (ImageSource)_glayout.GetImageByCameraNumber(channel);
+                bd.Snapshot = _glayout.GetImageByCameraNumber(channel);
                 bd.CameraName = GetCameraNames()[channel];
                 bd.CameraNumber = channel;
                 bd.EndDate = DateTime.Now;
@@ -844,7 +844,7 @@ namespace SafeGuard.WPFClient
             {
                 if ((int)o < 35 || (int)o > 1000)
                 {
-                    o = (object)35;
+                    o = 35;
                 }
                 _imagestack_check_interval = (int)o;
             }
@@ -858,7 +858,7 @@ namespace SafeGuard.WPFClient
                 if (wss.ShowDialog().Value)
                 {
                     _imagestack_check_interval = wss.TimingValue;
-                    lss.Set("SpecialTiming", (object)_imagestack_check_interval);
+                    lss.Set("SpecialTiming", _imagestack_check_interval);
                 }
             }
 
@@ -964,7 +964,7 @@ namespace SafeGuard.WPFClient
         }
         private void StopLiveImageTimer()
         {
-            _t_live.Change(-1, -1);
+            _t_live.Change(Timeout.Infinite, Timeout.Infinite);
             _t_live_isrunning = false;
         }
         private bool IsLiveImageTimerRunning()
@@ -1255,7 +1255,7 @@ namespace SafeGuard.WPFClient
 
         private void _t_live_cb(object state)
         {
-            _t_live.Change(-1, -1);
+            _t_live.Change(Timeout.Infinite, Timeout.Infinite);
             _t_ProcessLiveImages(null);
             _t_live.Change(_imagestack_check_interval, _imagestack_check_interval);
         }
@@ -1275,8 +1275,7 @@ namespace SafeGuard.WPFClient
             {
                 DivisHighLevelAPI.DivisImageData ldi = null;
 
-                List<int> inactive = new List<int>();
-                inactive = _divis.GetInactiveCameras(_login_param.SiteIndex);
+                List<int> inactive = _divis.GetInactiveCameras(_login_param.SiteIndex);
                 inactive.Add(32);
                 inactive.Add(33);
                 inactive.Add(34);
@@ -1728,7 +1727,7 @@ namespace SafeGuard.WPFClient
 
                             GraphicsHelper gh = new GraphicsHelper();
                             string sWatermark = "FILE DOWNLOAD" + Environment.NewLine + source;
-                            bd.Snapshot = (ImageSource)gh.WriteOnBitmapSource(gh.CreateImageSource(new Size(320,240), Brushes.Green), new Point(10, 10), gh.GetTextFormat(sWatermark, new Typeface("Arial"), 22, Brushes.White));
+                            bd.Snapshot = gh.WriteOnBitmapSource(gh.CreateImageSource(new Size(320,240), Brushes.Green), new Point(10, 10), gh.GetTextFormat(sWatermark, new Typeface("Arial"), 22, Brushes.White));
                             bd.ConnectionInformation = _login_param.ConnectionInfo;
 
                             BookmarkManager bm = new BookmarkManager();
@@ -1930,8 +1929,7 @@ namespace SafeGuard.WPFClient
         // server is present and the user is authenticated.
         private bool IsAuthorizedToChangeSettings(string not_authorized_message)
         {
-            bool rv = false;
-            rv = _login_param.IsAuthorizedToChangeSettings();
+            bool rv = _login_param.IsAuthorizedToChangeSettings();
 
             if (!rv)
             {

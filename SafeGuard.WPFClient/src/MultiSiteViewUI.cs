@@ -333,7 +333,7 @@ namespace SafeGuard.WPFClient
 
             for (int i = 0; i < _dvr_time_offset.Length; i++)
             {
-                _dvr_time_offset[i] = new TimeSpan(0);
+                _dvr_time_offset[i] = TimeSpan.Zero;
             }
         }
         #endregion
@@ -408,8 +408,7 @@ namespace SafeGuard.WPFClient
         }
         private void _context_menu_MenuItemClicked(object sender, RoutedEventArgs e)
         {
-            Int32 camera_number = (Int32)((MenuItem)sender).Tag;
-            camera_number = this._glayout.GetSelectedCameraNumber();
+            Int32 camera_number = this._glayout.GetSelectedCameraNumber();
 
             if ((String)((MenuItem)sender).Header == ImageContextMenu.SelectionResetCameraOrder)
             {
@@ -795,13 +794,13 @@ namespace SafeGuard.WPFClient
                             if (login_param.ServerPresent())
                             {
                                 var user_list = wcf.TheService.UserManagementGetUsers();
-                                var user1 = user_list.Find(u => u.Name == login_param.ConnectionInfo.Username && u.Password == login_param.ConnectionInfo.Password);
-                                if (user1 != null)
+                                var user = user_list.Find(u => u.Name == login_param.ConnectionInfo.Username && u.Password == login_param.ConnectionInfo.Password);
+                                if (user != null)
                                 {
-                                    login_param.AllowPTZ = user1.Authority.PTZControl;
-                                    login_param.AllowSearch = user1.Authority.Search;
-                                    login_param.AllowSettings = user1.Authority.Settings;
-                                    login_param.AllowBackup = user1.Authority.Backup;
+                                    login_param.AllowPTZ = user.Authority.PTZControl;
+                                    login_param.AllowSearch = user.Authority.Search;
+                                    login_param.AllowSettings = user.Authority.Settings;
+                                    login_param.AllowBackup = user.Authority.Backup;
                                 }
                             }
                         }
@@ -829,7 +828,7 @@ namespace SafeGuard.WPFClient
                         }
                         else
                         {
-                            this._dvr_time_offset[sitekey] = new TimeSpan(0);
+                            this._dvr_time_offset[sitekey] = TimeSpan.Zero;
                         }
                     }
                     else
@@ -1433,18 +1432,18 @@ namespace SafeGuard.WPFClient
             Boolean result = false;
             ClientOptionsDataItem cod = this._GetClientOptions();
             List<WindowConfiguration.ConfigurationMenuiItem> items = new List<WindowConfiguration.ConfigurationMenuiItem>(new WindowConfiguration.ConfigurationMenuiItem[]{
-                new WindowConfiguration.ConfigurationMenuiItem((Object)MainMenuSelection.ClientOptions, "Client Options"),
-                new WindowConfiguration.ConfigurationMenuiItem((Object)MainMenuSelection.Users, "Manage Users"),
-                new WindowConfiguration.ConfigurationMenuiItem((Object)MainMenuSelection.MenuTitle, "Advanced Tools"),
-                new WindowConfiguration.ConfigurationMenuiItem((Object)MainMenuSelection.SystemInformation, "DVR System Information"),
-                new WindowConfiguration.ConfigurationMenuiItem((Object)MainMenuSelection.VNCViewer, "Connect with VNC", !cod.ShowAdvancedSettings),
-                new WindowConfiguration.ConfigurationMenuiItem((Object)MainMenuSelection.FileUpload, "File Upload", !cod.ShowAdvancedSettings),
-                new WindowConfiguration.ConfigurationMenuiItem((Object)MainMenuSelection.FileDownload, "File Download"),
-                new WindowConfiguration.ConfigurationMenuiItem((Object)MainMenuSelection.DebugLogs, "Debug Logs Managenent", !cod.ShowAdvancedSettings)
+                new WindowConfiguration.ConfigurationMenuiItem(MainMenuSelection.ClientOptions, "Client Options"),
+                new WindowConfiguration.ConfigurationMenuiItem(MainMenuSelection.Users, "Manage Users"),
+                new WindowConfiguration.ConfigurationMenuiItem(MainMenuSelection.MenuTitle, "Advanced Tools"),
+                new WindowConfiguration.ConfigurationMenuiItem(MainMenuSelection.SystemInformation, "DVR System Information"),
+                new WindowConfiguration.ConfigurationMenuiItem(MainMenuSelection.VNCViewer, "Connect with VNC", !cod.ShowAdvancedSettings),
+                new WindowConfiguration.ConfigurationMenuiItem(MainMenuSelection.FileUpload, "File Upload", !cod.ShowAdvancedSettings),
+                new WindowConfiguration.ConfigurationMenuiItem(MainMenuSelection.FileDownload, "File Download"),
+                new WindowConfiguration.ConfigurationMenuiItem(MainMenuSelection.DebugLogs, "Debug Logs Managenent", !cod.ShowAdvancedSettings)
             });
             if (this.IsConnected())
             {
-                items.Insert(2, new WindowConfiguration.ConfigurationMenuiItem((Object)MainMenuSelection.NameCameras, "Name Cameras"));
+                items.Insert(2, new WindowConfiguration.ConfigurationMenuiItem(MainMenuSelection.NameCameras, "Name Cameras"));
             }
             WindowConfiguration cw = new WindowConfiguration(items);
             cw.Owner = this.MainWindow;
@@ -1687,16 +1686,16 @@ namespace SafeGuard.WPFClient
                 Boolean result = var_cs.ShowDialog().Value;
                 if (result)
                 {
-                    Boolean update_names = false;
+                    Boolean save_changes = false;
                     for (Int32 i = 0; i < full_data.Count; i++)
                     {
-                        update_names = full_data[i].Serialize() != config_stamp_before[cameras_to_use[i]];
-                        if (update_names)
+                        save_changes = full_data[i].Serialize() != config_stamp_before[cameras_to_use[i]];
+                        if (save_changes)
                         {
                             break;
                         }
                     }
-                    if (update_names)
+                    if (save_changes)
                     {
                         acs.SetCameraInformation(this.MainWindow, this._login_param[sitekey], full_data);
                         this._DoLiveReconnect(this._login_param, false);
@@ -1786,8 +1785,7 @@ namespace SafeGuard.WPFClient
         #endregion
         private Boolean IsAuthorizedToChangeSettings(Int32 sitekey, String not_authorized_message)
         {
-            Boolean result = false;
-            result = this._login_param[sitekey].IsAuthorizedToChangeSettings();
+            Boolean result = this._login_param[sitekey].IsAuthorizedToChangeSettings();
             if (!result)
             {
                 String reason = "The DVR version does not support this function.";
@@ -2079,9 +2077,9 @@ namespace SafeGuard.WPFClient
         private void _ClientOptions()
         {
             List<WindowConfiguration.ConfigurationMenuiItem> items = new List<WindowConfiguration.ConfigurationMenuiItem>(new WindowConfiguration.ConfigurationMenuiItem[]{
-                new WindowConfiguration.ConfigurationMenuiItem((Object)ClientOptionsMenuSelection.ClientCaption, "Image Captions"),
-                new WindowConfiguration.ConfigurationMenuiItem((Object)ClientOptionsMenuSelection.ClientOther, "Options"),
-                new WindowConfiguration.ConfigurationMenuiItem((Object)ClientOptionsMenuSelection.ClientFilenameEditor, "Video Clip Filename Editor")
+                new WindowConfiguration.ConfigurationMenuiItem(ClientOptionsMenuSelection.ClientCaption, "Image Captions"),
+                new WindowConfiguration.ConfigurationMenuiItem(ClientOptionsMenuSelection.ClientOther, "Options"),
+                new WindowConfiguration.ConfigurationMenuiItem(ClientOptionsMenuSelection.ClientFilenameEditor, "Video Clip Filename Editor")
             });
             WindowConfiguration cw = new WindowConfiguration(items);
             cw.Owner = this.MainWindow;
