@@ -40,21 +40,21 @@ namespace SafeGuard.WPFClient
 
             _multi_ui.Initialize(_divis);
 
-            DH.ConnectionParameters ced = new DH.ConnectionParameters();
-            ced.SiteName = "Home";
-            ced.IPAddress = "192.168.0.58";
-            ced.Password = "<password>";
-            ced.Username = "user1";
+            DH.ConnectionParameters conn_1 = new DH.ConnectionParameters();
+            conn_1.SiteName = "Home";
+            conn_1.IPAddress = "192.168.0.58";
+            conn_1.Password = "<password>";
+            conn_1.Username = "user1";
             UILoginParameters login_1 = new UILoginParameters();
-            login_1.ConnectionInfo = ced;
+            login_1.ConnectionInfo = conn_1;
 
-            DH.ConnectionParameters ced1 = new DH.ConnectionParameters();
-            ced1.SiteName = "Office";
-            ced1.IPAddress = "office.example";
-            ced1.Password = "<password>";
-            ced1.Username = "user2";
+            DH.ConnectionParameters conn_2 = new DH.ConnectionParameters();
+            conn_2.SiteName = "Office";
+            conn_2.IPAddress = "office.example";
+            conn_2.Password = "<password>";
+            conn_2.Username = "user2";
             UILoginParameters login_2 = new UILoginParameters();
-            login_2.ConnectionInfo = ced1;
+            login_2.ConnectionInfo = conn_2;
 
             // Keys are site indexes; the same keys are used in the channels dictionary below.
             Dictionary<int, UILoginParameters> sites = new Dictionary<int, UILoginParameters>();

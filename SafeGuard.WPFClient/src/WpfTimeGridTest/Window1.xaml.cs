@@ -566,7 +566,7 @@ namespace WpfTimeGridTest
                 // longer holds the full-size display image.
                 byte[] b = s.ToArray(details);
                
-                details = (BookmarkDetails)(object)s.FromArray(b);  //release memory of existing image
+                details = (BookmarkDetails)s.FromArray(b);  //release memory of existing image
 
                 ClientOptionsDataItem clientoptions = null;
                 object o;
@@ -1131,12 +1131,12 @@ namespace WpfTimeGridTest
             if (_settings.Exists(site_signature + "_"  + LocalSavedSettings.SettingCategory.WindowLocation.ToString()))
             {
                 WindowState state = WindowState.Normal;
-                object o2;
+                object saved_state;
                 if (_settings.Exists(site_signature + "_" + LocalSavedSettings.SettingCategory.WindowState.ToString()))
                 {
-                    if (_settings.Get(site_signature + "_" + LocalSavedSettings.SettingCategory.WindowState.ToString(), out o2))
+                    if (_settings.Get(site_signature + "_" + LocalSavedSettings.SettingCategory.WindowState.ToString(), out saved_state))
                     {
-                        state = (WindowState)o2;
+                        state = (WindowState)saved_state;
                     }
                 }
 
@@ -1606,10 +1606,10 @@ namespace WpfTimeGridTest
             // and a custom layout.
             if (((Button)sender).Name == "GetClip" && dets.StartDate != dets.EndDate) //only clips have notes and status :vs snapshots
             {
-                SafeGuard.WPF.UI.AsynchronousProgressExists e1 = new AsynchronousProgressExists();
+                SafeGuard.WPF.UI.AsynchronousProgressExists progress_check = new AsynchronousProgressExists();
                 // If a download of this clip is already running, the user picks a new copy or
                 // continuing; cancelling aborts.
-                bool running = e1.ProgressExists(this, lp.ConnectionInfo.VideoClipServer, dets);
+                bool running = progress_check.ProgressExists(this, lp.ConnectionInfo.VideoClipServer, dets);
                 if (running)
                 {
                     WindowClipOption w = new WindowClipOption();
@@ -1924,9 +1924,6 @@ namespace WpfTimeGridTest
                 {
                     Point? targetBefore = null;
                     Point? targetNow = null;
-
-                    targetBefore = null;
-                    targetNow = null;
 
                     if (!lastMousePositionOnTarget.HasValue)
                     {
