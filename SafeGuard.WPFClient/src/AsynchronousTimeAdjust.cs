@@ -36,7 +36,7 @@ namespace SafeGuard.WPFClient
                 ProgressSplash.ProgressSplashInitArgs psia = new ProgressSplash.ProgressSplashInitArgs(MainWindow, WindowStartupLocation.CenterOwner,"[Time Setup] Please Wait...", "Connecting to..." + login_param.ConnectionInfo.VideoClipServer.IPAddress);
                 ProgressSplash _ProgressDialog = new ProgressSplash { Callback = new ProgressSplash.ProgressSplashCallback(_DoGetDVRTime, stateinfo, psia) };
                 // The splash reports the callback's bool as its dialog result.
-                retVal = (bool)_ProgressDialog.ShowDialog().Value;
+                retVal = _ProgressDialog.ShowDialog().Value;
             }
             else  retVal = _DoGetDVRTime(stateinfo, null);
             if (retVal)
@@ -56,7 +56,7 @@ namespace SafeGuard.WPFClient
             stateinfo.DateAndTime = date_time;
             ProgressSplash.ProgressSplashInitArgs psia = new ProgressSplash.ProgressSplashInitArgs(MainWindow, WindowStartupLocation.CenterOwner,"[Time Setup] Please Wait...", "Connecting to..." + login_param.ConnectionInfo.VideoClipServer.IPAddress);
             ProgressSplash _ProgressDialog = new ProgressSplash { Callback = new ProgressSplash.ProgressSplashCallback(_DoSetDVRTime, stateinfo, psia) };
-            retVal = (bool)_ProgressDialog.ShowDialog().Value;
+            retVal = _ProgressDialog.ShowDialog().Value;
             return retVal;
         }
         private bool _DoGetDVRTime(object state,

@@ -57,14 +57,14 @@ namespace SafeGuard.WPF.UI
             // through the prev and next controls.
             _calendar.DisplayDateStart = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
             _calendar.DisplayDateEnd = GetLastDayOfMonth(DateTime.Now); 
-            _calendar.SelectedDatesChanged += new EventHandler<SelectionChangedEventArgs>(calendar1_SelectedDatesChanged);
+            _calendar.SelectedDatesChanged += new EventHandler<SelectionChangedEventArgs>(_calendar_SelectedDatesChanged);
             _calendar.DisplayModeChanged += new EventHandler<CalendarModeChangedEventArgs>(_calendar_DisplayModeChanged);
             // The tag holds the month step the shared click handler adds: +1 for next, -1 for
             // prev.
             next_button.Tag = 1;
             prev_button.Tag = -1;
-            prev_button.PreviewMouseLeftButtonDown += new MouseButtonEventHandler(labelPrev_MouseLeftButtonDown);
-            next_button.PreviewMouseLeftButtonDown += new MouseButtonEventHandler(labelPrev_MouseLeftButtonDown);
+            prev_button.PreviewMouseLeftButtonDown += new MouseButtonEventHandler(labelPrevNext_MouseLeftButtonDown);
+            next_button.PreviewMouseLeftButtonDown += new MouseButtonEventHandler(labelPrevNext_MouseLeftButtonDown);
         }
 
         public bool IsHighlighted(DateTime date)
@@ -110,7 +110,7 @@ namespace SafeGuard.WPF.UI
         /// <summary>
         /// Handles both prev and next; the sender's Tag gives the direction.
         /// </summary>
-        void labelPrev_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        void labelPrevNext_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             _calendar.SelectedDates.Clear();
             if (_calendar.DisplayMode == CalendarMode.Month)
@@ -136,7 +136,7 @@ namespace SafeGuard.WPF.UI
             }
         }
 
-        void calendar1_SelectedDatesChanged(object sender, SelectionChangedEventArgs e)
+        void _calendar_SelectedDatesChanged(object sender, SelectionChangedEventArgs e)
         {
             // Skips changes this class makes itself while _trigger_dateselected is false, and
             // ignores changes that only remove dates.
@@ -148,7 +148,6 @@ namespace SafeGuard.WPF.UI
                 // flag stays off so this does not re-enter.
                 _UpdateDates();
                 DateSelectionChangedEventArgs args = new DateSelectionChangedEventArgs() { Date = selected_date };
-                DateTime t = selected_date.Date;
                 // Matching is exact, so this works only when selected_date has no time part;
                 // calendar selections are midnight dates.
                 if (_dates_with_data.Contains(selected_date))
