@@ -57,18 +57,18 @@ namespace SafeGuard.WPFClient
         public double FPS()
         {
             double avg = 0;
-            double count;
+            double seconds;
 
             lock (_sync)
             {
                 //check for a time delta otherwise the FPS is unstable at the application's start or when returning from an idle state
                 if (_sw.ElapsedMilliseconds > 1000)
                 {
-                    count = _sw.ElapsedMilliseconds / 1000.0;
+                    seconds = _sw.ElapsedMilliseconds / 1000.0;
                     // Average per camera over the period: e.g. 900 frames in 15 s from 2 cameras
-                    // gives 900 / 15 / 2 = 30. The one-second guard above keeps count well above
+                    // gives 900 / 15 / 2 = 30. The one-second guard above keeps seconds well above
                     // zero.
-                    avg = _frame_count / count / _cameras.Count;
+                    avg = _frame_count / seconds / _cameras.Count;
                     _last_avg = avg;
                 }
                 else

@@ -13,7 +13,7 @@ namespace SafeGuard.WPFClient
 
             // The result is value minus parameter, with any negative result replaced by 50. For
             // example, 100 - 40 gives 60, and 30 - 40 gives 50.
-            double dvalue = (double)System.Convert.ToDouble(value) - System.Convert.ToDouble(parameter);
+            double dvalue = System.Convert.ToDouble(value) - System.Convert.ToDouble(parameter);
 
             if (dvalue < 0)
                 dvalue = 50;

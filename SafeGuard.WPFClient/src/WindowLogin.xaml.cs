@@ -30,8 +30,8 @@ namespace SafeGuard.WPFClient
             // PasswordBox in the application, for the rest of its lifetime; so it is done once.
             if (!_select_all_registered)
             {
-                RegisterSelectAllHandler register_select_all_1 = new RegisterSelectAllHandler(typeof(TextBox));
-                RegisterSelectAllHandler register_select_all_2 = new RegisterSelectAllHandler(typeof(PasswordBox));
+                RegisterSelectAllHandler register_select_all_textbox = new RegisterSelectAllHandler(typeof(TextBox));
+                RegisterSelectAllHandler register_select_all_passwordbox = new RegisterSelectAllHandler(typeof(PasswordBox));
                 _select_all_registered = true;
             }
             buttonExit.Click += new RoutedEventHandler(buttonExit_Click);

@@ -28,16 +28,15 @@ namespace SafeGuard.WPFClient
             _data.AttachToListBox(this.listBoCameraItems);
 
             _camera_items = camera_items;
-            this.Loaded += new RoutedEventHandler(WindowNameCameras_Loaded);
+            this.Loaded += new RoutedEventHandler(WindowPTZSetup_Loaded);
         }
 
 
 		#region Loaded
 		/// <summary>
-		/// The handler name refers to naming cameras, but it is wired to this window's Loaded event
-		/// in the constructor.
+		/// Wired to this window's Loaded event in the constructor.
 		/// </summary>
-		private void WindowNameCameras_Loaded(object sender, RoutedEventArgs e)
+		private void WindowPTZSetup_Loaded(object sender, RoutedEventArgs e)
 		{
             foreach (CameraDataItem item in _camera_items)
             {

@@ -115,13 +115,12 @@ namespace SafeGuard.WPFClient
             public override ValidationResult Validate(object value,
                 System.Globalization.CultureInfo cultureInfo)
             {
-                ValidationResult _vr = new ValidationResult(true, null);
                 bool good = true;
 
-                string astring = (value ?? string.Empty).ToString();
+                string text = (value ?? string.Empty).ToString();
                 // Length limits of -1 mean unset: MinimumLength -1 passes any length, and
                 // MaximumLength is only checked when above zero.
-                if (astring.Length < this.MinimumLength || (this.MaximumLength > 0 && astring.Length > this.MaximumLength))
+                if (text.Length < this.MinimumLength || (this.MaximumLength > 0 && text.Length > this.MaximumLength))
                     good = false;
 
                 if (good)
@@ -161,7 +160,7 @@ namespace SafeGuard.WPFClient
                     }
                 }
 
-                return _vr = new ValidationResult(good, null);
+                return new ValidationResult(good, null);
             }
 
             /// <summary>
@@ -233,9 +232,8 @@ namespace SafeGuard.WPFClient
 
         private bool IsValid()
         {
-            bool good = false;
             // Stops at the first invalid box; later boxes are not re-validated once one fails.
-            good = ForceValidation(textBoxView); good = (good ? ForceValidation(textBoxPTZ) : good);
+            bool good = ForceValidation(textBoxView); good = (good ? ForceValidation(textBoxPTZ) : good);
             good = (good ? ForceValidation(textBoxSetup) : good);
             return good;
         }
